@@ -1,0 +1,10 @@
+using System.Collections.ObjectModel;
+
+namespace DranoLix
+{
+    public static class Project
+    {
+        // Devices
+        public static ObservableCollection<Device> Devices = new ObservableCollection<Device>();
+    }
+}

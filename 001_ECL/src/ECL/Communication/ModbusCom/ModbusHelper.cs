@@ -1,0 +1,6 @@
+namespace ECL.Communication.ModbusCom
+{
+    internal class ModbusHelper
+    {
+    }
+}
