@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using System.Drawing;
 using System.Windows.Threading;
 using DranoLix;
-using ECL_Tool;
 using System.Windows.Media.Animation;
 using MessageBox = System.Windows.MessageBox;
 using Microsoft.Win32;
@@ -167,7 +166,7 @@ namespace DalriNor
                             timer.IsEnabled = true;
 
                             // Flashes the green indicator once for each good frame.
-                            MyStoryBoard.Begin();
+                            ((Storyboard)MyRectangle.Resources["MyStoryBoardKey"]).Begin(MyRectangle);
 
                             _update_ok_cnt = _update_ok_cnt + 1;
                             Trace.Instance.AddTraceLine("Image updated " + _update_ok_cnt + " (" + duration + ")", TraceLevel.DEBUG);

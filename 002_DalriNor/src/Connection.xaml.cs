@@ -12,8 +12,6 @@ using DranoLix.ModbusCom;
 using System.IO.Ports;
 using System.ComponentModel;
 using System.IO;
-using System.Windows.Controls.DataVisualization.Charting;
-using System.Windows.Controls.DataVisualization;
 using System.Timers;
 using System.Diagnostics;
 
@@ -725,20 +723,6 @@ namespace DalriNor
                 if (MainWindow.Device.IsConnected)
                 {
                     MainWindow.Device.LoadFromModel(MainWindow.ECLDataModel, false, true);
-                    foreach (ECL_configuration.ParamRow parmRow in MainWindow.ECLDataModel.Param)
-                    {
-                        switch (parmRow.Type)
-                        {
-                            case 0:
-                            case 1:
-                            case 2:
-                            case 3:
-                                break;
-                            default:
-                                break;
-                        }
-                    }
-
                     // The file must contain at least one DeviceInfo row.
                     ECL_configuration.DeviceInfoRow devRowFirst = MainWindow.ECLDataModel.DeviceInfo[0];
                     String test = devRowFirst.ToString();
@@ -1224,7 +1208,7 @@ namespace DalriNor
                 MainWindow.Device.WriteSinglePnu(258, 0);
 
                 // The indicator blinks 6 times (0.5 s each way) to show the enrollment was sent.
-                this.MyStoryBoard.Begin();
+                ((Storyboard)MyRectangle.Resources["PortalBlink"]).Begin(MyRectangle);
 
                 String pw_str = "";
                 ushort[] pw = null;

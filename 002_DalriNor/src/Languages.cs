@@ -312,7 +312,7 @@ namespace DalriNor
             }
         }
 
-        public String getPNU_text(UInt16 pnu, String native_text)
+        public String getPNU_text(UInt16 pnu, String native_text = null)
         {
             string s;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Linq;
-using ECL_Tool;
 using System.Windows.Controls.DataVisualization.Charting;
 
 namespace DalriNor

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using STP;
 using System.ComponentModel;
 
 namespace DalriNor

@@ -18,7 +18,6 @@ using Modbus;
 using DalriNor.Parameters;
 using System.ComponentModel;
 using System.Windows.Input;
-using Trace;
 
 namespace DalriNor
 {
@@ -75,7 +74,7 @@ namespace DalriNor
                     EnsureUI_control();
                     connection_check_timer.Stop();
                     System.Windows.MessageBox.Show("Connection lost", "Connection error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
-                    DalriNor.Trace.Instance.AddTraceLine("Connection lost - disable UI", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Connection lost - disable UI", TraceLevel.Warning);
                     myProgress.Value = 0;
                     myStatus.Text = "Connection lost";
                     cancelUpdate.Visibility = Visibility.Hidden;
@@ -1060,7 +1059,7 @@ namespace DalriNor
             if (err_list != "")
             {
                 System.Windows.MessageBox.Show(err_list, "Write errors");
-                DalriNor.Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.Info);
+                Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.Info);
             }
 
             ReadStatusBlock.Visibility = Visibility.Hidden;
@@ -1086,13 +1085,13 @@ namespace DalriNor
                     int ecl_year = MainWindow.Device.ReadSinglePNU(64049)[0];
 
                     ECL_DateTime = new DateTime(ecl_year, ecl_mon, ecl_day, ecl_hour, ecl_minute, 0);
-                    DalriNor.Trace.Instance.AddTraceLine("ECL time " + ECL_DateTime.ToString(), TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time " + ECL_DateTime.ToString(), TraceLevel.Warning);
 
 
                 }
                 catch (System.Exception e)
                 {
-                    DalriNor.Trace.Instance.AddTraceLine("Error ECL time read " + e.Message, TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Error ECL time read " + e.Message, TraceLevel.Warning);
                     return;
                 }
                 DateTime current_DateTime = DateTime.Now;
@@ -1112,12 +1111,12 @@ namespace DalriNor
                     MainWindow.Device.WriteSinglePnu(64049, (short)current_DateTime.Year);
                     MainWindow.Device.WriteSinglePnu(64048, (short)current_DateTime.Month);
                     MainWindow.Device.WriteSinglePnu(64047, (short)current_DateTime.Day);
-                    DalriNor.Trace.Instance.AddTraceLine("ECL time sync done, new ECL time " + current_DateTime.ToString(), TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time sync done, new ECL time " + current_DateTime.ToString(), TraceLevel.Warning);
 
                 }
                 else
                 {
-                    DalriNor.Trace.Instance.AddTraceLine("ECL time sync skipped, only " + diff_DateTime.TotalSeconds + " seconds diff", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time sync skipped, only " + diff_DateTime.TotalSeconds + " seconds diff", TraceLevel.Warning);
                 }
             }
         }
@@ -1219,10 +1218,10 @@ namespace DalriNor
             if (heatcurve_ignored.Count > 0)
                 foreach (var item in heatcurve_ignored)
                 {
-                    DalriNor.Trace.Instance.AddTraceLine("Write " + item.PNU + " skipped", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Write " + item.PNU + " skipped", TraceLevel.Warning);
 
                 }
-            DalriNor.Trace.Instance.AddTraceLine("WriteAllParameters " + write_param_list.Count, TraceLevel.Warning);
+            Trace.Instance.AddTraceLine("WriteAllParameters " + write_param_list.Count, TraceLevel.Warning);
 
             // Sorting by numeric PNU puts each 10700–10839 cluster in ascending order, so the
             // reorder loop below only has to pull the cluster base (index 0) forward to the
@@ -1306,7 +1305,7 @@ namespace DalriNor
                                      string err_line = prow.PNU + " " + prow.Param_Text + " value: " + v + " write failed\r\n";
                                      string err_line_log = prow.PNU + " " + prow.Param_Text + " value: " + v + " write failed\t"+e.Message+"\r\n";
                                      err_list += err_line;
-                                     DalriNor.Trace.Instance.AddTraceLine("Write catch:" + err_line_log, TraceLevel.Error);
+                                     Trace.Instance.AddTraceLine("Write catch:" + err_line_log, TraceLevel.Error);
                                  }
                                  else
                                  {
@@ -1347,13 +1346,13 @@ namespace DalriNor
             if (err_list != "")
             {
                 System.Windows.MessageBox.Show(err_list, "Write errors");
-                DalriNor.Trace.Instance.AddTraceLine("WriteAllParameters failed", TraceLevel.Error);
+                Trace.Instance.AddTraceLine("WriteAllParameters failed", TraceLevel.Error);
 
 
             }
             else
             {
-                DalriNor.Trace.Instance.AddTraceLine("WriteAllParameters success", TraceLevel.Warning);
+                Trace.Instance.AddTraceLine("WriteAllParameters success", TraceLevel.Warning);
 
             }
 
@@ -1605,7 +1604,7 @@ namespace DalriNor
                 }
 
                 String msg = "Ofd, Full path: " + dlg.FileName + " res: " + path;
-                DalriNor.Trace.Instance.AddTraceLine(msg, TraceLevel.Info);
+                Trace.Instance.AddTraceLine(msg, TraceLevel.Info);
                 IconUrlPath.Text = path;
                 // The binding is pushed explicitly, so the bound IconUrl changes without waiting
                 // for the TextBox to lose focus.

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.Collections.Generic;
-using ECL.Communication.RegneModel;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using ECL.Communication.RawLogConverter;
@@ -1310,7 +1309,7 @@ namespace DalriNor
             StopReading = false;
 
             Boolean StopError = false;
-            uint estrichLogSettingsPNU = 60006;
+            int estrichLogSettingsPNU = 60006;
 
             // read the data
             try

@@ -6,15 +6,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using DalriNor.eventargs;
-using DalriNor.ver_2;
 using Brush = System.Windows.Media.Brush;
 using Microsoft.Win32;
 using System.Threading;
 using System.Diagnostics;
 using DranoLix;
 using System.Management;
-using DalriNor.HelperClass;
 
 namespace DalriNor
 {

@@ -1,0 +1,32 @@
+using System.Windows.Input;
+
+namespace DalriNor
+{
+    /// <summary>
+    /// A page of PagePresenter's page list.
+    /// </summary>
+    public interface IPage
+    {
+        void Show();
+        void Hide();
+        void Search(string searchstr);
+        void UserControl_PreviewKeyUp(object sender, KeyEventArgs e);
+        bool IsSearchable();
+    }
+
+    /// <summary>
+    /// The index of each page in PagePresenter's page list; several names share one page.
+    /// </summary>
+    public enum Pages
+    {
+        CONNECTION = 0, HOME = 0,
+        SELECT_REPORT = 1,
+        PARAMETER_OVERVIEW = 2, ADVANCED = 2,
+        PRINT_ECL = 3, READ = 3,
+        PRODUCT_SELECTOR = 4,
+        PRODUCT_TEST = 5,
+        READ_LOG = 6, TAGOVERVIEW = 6,
+        ADV_M_BUS = 7, TESTTOOL = 7,
+        SETTINGS = 8
+    }
+}
