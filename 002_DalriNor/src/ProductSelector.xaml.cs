@@ -176,7 +176,7 @@ namespace DalriNor
                     }
                     else
                     {
-                        logo.UriSource = new Uri("pack://application:,,/Images/Folder.png");
+                        logo.UriSource = new Uri("pack://application:,,,/Images/Folder.png");
                     }
                     // Images are decoded at 300 pixels wide whatever their display width, which
                     // bounds memory per icon.

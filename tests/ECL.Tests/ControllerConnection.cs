@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using System.Collections.Generic;
 using DranoLix.ModbusCom;
 using EclDevice;
 
@@ -11,22 +11,14 @@ namespace ECL.Tests
     /// </summary>
     public class ControllerConnection : IDisposable
     {
-        public const string ParameterXml =
-            "<ECL_configuration><Device_App>" +
-            "<Group _GroupNo_=\"1\">Heating" +
-            "<Param PNU=\"11011\" Type=\"I16\" Scale=\"10\" Unit=\"C\" Writable=\"TRUE\">Comfort temperature</Param>" +
-            "<Param PNU=\"10300\" Type=\"UI32\" Scale=\"10\" Unit=\"kWh\" Writable=\"FALSE\">Heat energy</Param>" +
-            "<Param PNU=\"10302\" Type=\"I32\" Scale=\"100\" Unit=\"K\" Writable=\"TRUE\">Flow offset</Param>" +
-            "<Param PNU=\"11201\" Type=\"I16\" Scale=\"10\" Unit=\"C\" Writable=\"FALSE\">Flow temperature</Param>" +
-            "</Group></Device_App>" +
-            "<DeviceInfo><Customer/><Description>d</Description><DeviceInfo>ECL310 v3_18 r8400</DeviceInfo><AppInfo>A266_1 V03</AppInfo></DeviceInfo>" +
-            "</ECL_configuration>";
+        /// <summary>The application parameter file the program ships for the stand-in's identity.</summary>
+        public const string ReportFile = "Reports/A266_1 V03.xml";
 
         public EclController Controller { get; private set; }
         public EclServer Server { get; private set; }
         public ModbusDevice Device { get; private set; }
 
-        public ControllerConnection(System.Collections.Generic.IDictionary<int, int> settings = null)
+        public ControllerConnection(IDictionary<int, int> settings = null)
         {
             Controller = new EclController(settings);
             Server = EclServer.StartTcp(Controller, 0);
@@ -34,14 +26,6 @@ namespace ECL.Tests
             Device.CreateIpDevice("127.0.0.1", Server.Port);
             Device.CPUAddress = 254;
             Device.DiscoverDevice();
-        }
-
-        /// <summary>Writes the parameter file to a temporary path and returns the path.</summary>
-        public static string WriteParameterFile()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            File.WriteAllText(path, ParameterXml);
-            return path;
         }
 
         public void Dispose()

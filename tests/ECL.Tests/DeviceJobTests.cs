@@ -75,6 +75,9 @@ namespace ECL.Tests
                 finally
                 {
                     socat.Kill();
+                    socat.WaitForExit();
+                    File.Delete(portLink);
+                    File.Delete(controllerLink);
                 }
             }
         }
@@ -84,17 +87,50 @@ namespace ECL.Tests
         {
             using (ControllerConnection c = new ControllerConnection())
             {
-                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.WriteParameterFile());
-                Assert.Equal("Heating", model.Group[0].Name);
-                Assert.Equal(4, model.Group[0].GetParamRows().Length);
-                Assert.Equal("A266_1 V03", model.DeviceInfo[0].AppInfo);
+                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile);
+                Assert.Equal(new[] { "Heating", "Measured values", "M-bus", "Portal" }, model.Group.Select(g => g.Name));
+                Assert.Equal(6, model.Group[0].GetParamRows().Length);
                 ECL_configuration.ParamRow energy = model.Param.Single(p => p.PNU == "10300");
                 Assert.Equal("Heat energy", energy.Param_Text);
                 Assert.Equal("UI32", energy.datapoint.DataType);
                 Assert.Equal(10, energy.datapoint.ScalingFactor);
                 Assert.False(energy.IsWritable);
                 Assert.Null(energy.Value);
-                Assert.Equal(4, c.Device.Datapoints.Count);
+                Assert.Equal(model.Param.Count, c.Device.Datapoints.Count);
+                Assert.Equal(102, model.Param.Count);
+            }
+        }
+
+        [Fact]
+        public void ShippedParameterFilesMatchTheControllerAndEveryParameterReads()
+        {
+            using (ControllerConnection c = new ControllerConnection())
+            {
+                // the connect job picks the files named for the discovered identity
+                ECL_configuration model = new ECL_configuration();
+                model.ReadXml(new StringReader(DranoLix.ModbusCom.ModbusDevice.MakePNUFileReadable("Reports/" + c.Device.DeviceAppInfo + ".xml")));
+                model.ReadXml(new StringReader(DranoLix.ModbusCom.ModbusDevice.MakePNUFileReadable("SystemFiles/" + c.Device.DeviceTypeInfo + " " + c.Device.DeviceSysInfo + ".xml")));
+                c.Device.LoadFromModel(model, true);
+                Assert.Equal(8400, model.Param.Single(p => p.PNU == "8").datapoint.DValue);
+                // the logged PNUs get their names from the model
+                Assert.All(EclDevice.EclController.LogPnus, pnu => Assert.Single(model.Param, r => r.PNU == pnu.ToString()));
+                Assert.Equal(DateTime.Now.Year, model.Param.Single(p => p.PNU == "64049").datapoint.DValue);
+            }
+        }
+
+        [Fact]
+        public void ProductionSetupIsWrittenToTheController()
+        {
+            using (ControllerConnection c = new ControllerConnection())
+            {
+                ECL_configuration setup = new ECL_configuration();
+                setup.ReadXml("ProductionSetups/Floor heating house.ecl");
+                Assert.Equal("A266_1 V03", setup.ProductionInfo[0].Application);
+                c.Device.LoadFromModel(setup, false, true);
+                foreach (ECL_configuration.ParamRow row in setup.Param.Where(p => p.ProdWrite == "TRUE"))
+                    c.Device.WriteDatapoint(row.datapoint, Convert.ToDouble(row.Value));
+                Assert.Equal(new ushort[] { 220, 175, 45, 20, 18 }, new[] { 11011, 11012, 11174, 11177, 11175 }.Select(p => c.Controller[p]));
+                Assert.Equal(-150, (c.Controller[10302] << 16) | c.Controller[10303]);
             }
         }
 
@@ -103,8 +139,9 @@ namespace ECL.Tests
         {
             using (ControllerConnection c = new ControllerConnection())
             {
-                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.WriteParameterFile());
-                List<Datapoint> points = model.Param.Select(p => p.datapoint).ToList();
+                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile);
+                string[] pnus = { "11011", "10300", "10302", "11201" };
+                List<Datapoint> points = pnus.Select(pnu => model.Param.Single(p => p.PNU == pnu).datapoint).ToList();
                 c.Device.ReadDatapointsCompressed(points);
                 Assert.Equal(new[] { 21.0, 12345.6, -2.5, 45.5 }, points.Select(p => p.DValue).ToArray());
 
@@ -121,7 +158,7 @@ namespace ECL.Tests
         {
             using (ControllerConnection c = new ControllerConnection())
             {
-                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.WriteParameterFile());
+                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile);
                 c.Device.WriteDatapoint(model.Param.Single(p => p.PNU == "11011").datapoint, 22.5);
                 c.Device.WriteDatapoint(model.Param.Single(p => p.PNU == "10302").datapoint, -3.25);
                 Assert.Equal(225, c.Controller[11011]);
@@ -140,7 +177,7 @@ namespace ECL.Tests
         {
             using (ControllerConnection c = new ControllerConnection())
             {
-                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.WriteParameterFile());
+                ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile);
                 ECLLog log = c.Device.PrepareLog();
                 while (c.Device.Read_ECL_Datalog_Async(log))
                 {
@@ -152,8 +189,8 @@ namespace ECL.Tests
                 string[] lines = File.ReadAllLines(log.FileName);
                 string[] header = lines[0].Split('\t');
                 Assert.Equal("Date & Time", header[0]);
-                Assert.Equal("Flow temperature C (11201)", header[2]);
-                Assert.Equal("PNU_11200", header[1]);
+                Assert.Equal("Outdoor temperature °C (11200)", header[1]);
+                Assert.Equal("Pump speed % (11210)", header[11]);
                 // 24 hours of samples every ten minutes
                 Assert.Equal(1 + 144, lines.Length);
                 // the flow temperature (455) scaled by 10, with the first sample's variation of -3
