@@ -280,6 +280,7 @@ namespace DalriNor
             // DisplayVersion in the title area binds against this window.
             DataContext = this;
             MainWindow.thePresenter = Presenter;
+            MainWindow.reportSelector = Presenter.reportselector;
 
             // set some keyboard shortcuts
             this.PreviewKeyUp += new KeyEventHandler(Presenter.UserControl_PreviewKeyUp);
@@ -287,7 +288,6 @@ namespace DalriNor
             this.PreviewKeyUp += new KeyEventHandler(MainWindow.thePresenter.myParaOver.theBitmapGen.UserControl_PreviewKeyUp);
 
             this.PreviewKeyDown += new KeyEventHandler(Presenter.productselector.UserControl_PreviewKeyDown);
-            this.PreviewKeyUp += new KeyEventHandler(Presenter.productselector.UserControl_PreviewKeyUp);
 
 
             user_info = "PC: " + Environment.MachineName + 
@@ -299,7 +299,8 @@ namespace DalriNor
 
             try
             {
-                user_info = user_info + " CPU: " + GetProcessorID();
+                cpuInfo = GetProcessorID();
+                user_info = user_info + " CPU: " + cpuInfo;
            }
            catch (Exception e)
            {
@@ -697,6 +698,7 @@ namespace DalriNor
                        System.Diagnostics.Process proc = new System.Diagnostics.Process();
                        string fileName = "mailto:?subject=ECL Tool, license request&body=" + msg;
                        proc.StartInfo.FileName = fileName;
+                       proc.StartInfo.UseShellExecute = true;
                        proc.Start();
                    }
                    ));
@@ -711,7 +713,8 @@ namespace DalriNor
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-
+            license_window = new WindowLicense();
+            license_window.Show();
         }
 
         /// <summary>
@@ -924,6 +927,7 @@ namespace DalriNor
                 Process open_pdf;
                 open_pdf = new Process();
                 open_pdf.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "ECL Tool instruction.pdf";
+                open_pdf.StartInfo.UseShellExecute = true;
                 open_pdf.Start();
             }
             catch (System.Exception exp)
@@ -977,7 +981,7 @@ namespace DalriNor
             {
                 if (IsWebLink(homepage_link))
                 {
-                    Process.Start(homepage_link.AbsoluteUri);
+                    Process.Start(new ProcessStartInfo(homepage_link.AbsoluteUri) { UseShellExecute = true });
                 }
             }
             catch 
@@ -991,7 +995,7 @@ namespace DalriNor
             {
                 if (IsWebLink(direct_update_link))
                 {
-                    Process.Start(direct_update_link.AbsoluteUri);
+                    Process.Start(new ProcessStartInfo(direct_update_link.AbsoluteUri) { UseShellExecute = true });
                 }
             }
             catch 

@@ -160,11 +160,11 @@ namespace DalriNor
             else if (selectedElement == (int)Pages.SETTINGS) selectedElement = (int)Pages.ADVANCED;
             else if (selectedElement == (int)Pages.READ)
             {
-                // READ returns to SETTINGS when MainWindow reports it was opened from the read
-                // log, otherwise to the page one index below.
+                // READ returns to the read-log page when MainWindow reports it was opened from
+                // there, otherwise to the page one index below.
                 if (MainWindow.prevPageWasReadLog)
                 {
-                    selectedElement = (int)Pages.SETTINGS;
+                    selectedElement = (int)Pages.READ_LOG;
                 }
                 else
                 {

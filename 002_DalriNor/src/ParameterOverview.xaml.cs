@@ -99,7 +99,7 @@ namespace DalriNor
         }
        void Language_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            var tooltips = new[] { tl_tt_ReadComplteBtn, tl_tt_LiveDev, tl_tt_ReadLogBtn, tl_tt_WriteBtn, tl_tt_ReadBtn, tl_tt_PrintBtn, tl_tt_btnSave, tl_tt_WriteComplteBtn, tl_tt_ShowAdvFunctions };
+            var tooltips = new[] { tl_tt_ReadComplteBtn, tl_tt_LiveDev, tl_tt_ReadLogBtn, tl_tt_WriteBtn, tl_tt_ReadBtn, tl_tt_PrintBtn, tl_tt_btnSave, tl_tt_WriteComplteBtn, tl_tt_ShowAdvFunctions, tl_tt_CompareBtn };
             LanguageReplacer(tooltips);
             
         }
@@ -781,6 +781,7 @@ namespace DalriNor
                 }));
 
             }
+            StopReading = false;
             UpdateMbusModel(true);
             ReadStatusBlock.Visibility = Visibility.Hidden;
             NavigationControl(false);

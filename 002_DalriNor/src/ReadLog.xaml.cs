@@ -691,8 +691,8 @@ namespace DalriNor
                     Trace.Instance.AddTraceLine("PNU not found in application: " + i, Trace.LOG_SEVERITY_FATAL);
 
                     // This fallback runs only when the application file was read and an
-                    // application label was found. Otherwise the PNU gets no entry in any of the
-                    // three lists.
+                    // application label was found. Otherwise the PNU is listed under its bare
+                    // number and left unscaled, so the later columns keep their own names.
                     if (haveApp && !foundApp)
                     {
                         try
@@ -747,6 +747,12 @@ namespace DalriNor
                             pnusInHeaderAsNumbers.Add(i);
                             divideBy.Add(1.0);
                         }
+                    }
+                    else
+                    {
+                        pnusInHeader.Add("" + i);
+                        pnusInHeaderAsNumbers.Add(i);
+                        divideBy.Add(1.0);
                     }
                 }
             }
@@ -1270,6 +1276,7 @@ namespace DalriNor
                     ProcessStartInfo starter = new ProcessStartInfo();
 
                     starter.FileName = myLog.FileName;
+                    starter.UseShellExecute = true;
                     proc.StartInfo = starter;
                     proc.Start();
                 }
@@ -1433,6 +1440,7 @@ namespace DalriNor
                     ProcessStartInfo starter = new ProcessStartInfo();
 
                     starter.FileName = extendedLog.FileName;
+                    starter.UseShellExecute = true;
                     proc.StartInfo = starter;
                     proc.Start();
                 }

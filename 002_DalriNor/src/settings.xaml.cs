@@ -70,8 +70,7 @@ namespace DalriNor
                 // handler more than once.
                 MainWindow.Device.PropertyChanged += ModbusDevice_PropertyChanged;
             }
-            // This runs even when Device is null, the case checked just above.
-            if (!MainWindow.Device.IsConnected)
+            if (MainWindow.Device == null || !MainWindow.Device.IsConnected)
                 // May only select Administration Tab if settings affected don't require connection to device                
                 NavigationControl(true);
             else

@@ -210,6 +210,7 @@ namespace ECL.Communication.ModbusCom
         {
             internal DeviceInfoRow(DataRowBuilder builder) : base(builder) { }
 
+            public string Description { get { return Get(this, "Description"); } set { Set(this, "Description", value); } }
             public string DeviceInfo { get { return Get(this, "DeviceInfo"); } set { Set(this, "DeviceInfo", value); } }
             public string AppInfo { get { return Get(this, "AppInfo"); } set { Set(this, "AppInfo", value); } }
             public string ImperfectModelMatch { get { return Get(this, "ImperfectModelMatch"); } set { Set(this, "ImperfectModelMatch", value); } }
