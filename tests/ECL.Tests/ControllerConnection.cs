@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using DranoLix.ModbusCom;
 using EclDevice;
+using Xunit;
+
+// Devices register in one static list (Project.Devices), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ECL.Tests
 {
