@@ -58,11 +58,13 @@ namespace DalriNor
         private void StartBtn_Click(object sender, RoutedEventArgs e)
         {
             Connection connection = MainWindow.thePresenter.connection1;
-            if (connection.ProbeTestConnection())
+            bool connected = connection.ProbeTestConnection();
+            if (connected)
             {
                 connection.OpenTestConnection();
+                connected = MainWindow.Device != null && MainWindow.Device.IsConnected;
             }
-            if (MainWindow.Device == null || !MainWindow.Device.IsConnected)
+            if (!connected)
             {
                 TestStatus.Text = "No connection could be made to the controller on the production COM port";
                 return;
