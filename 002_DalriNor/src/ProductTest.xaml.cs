@@ -21,6 +21,10 @@ namespace DalriNor
         public ProductTest()
         {
             InitializeComponent();
+            if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
+                return;
+            Languages.Instance.PropertyChanged += (sender, e) => LanguageReplacer(new FrameworkElement[] { tl_tt_StartProductTest });
+            LanguageReplacer(new FrameworkElement[] { tl_tt_StartProductTest });
         }
 
         public void Show()
