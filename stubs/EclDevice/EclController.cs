@@ -234,17 +234,21 @@ namespace EclDevice
             }
         }
 
+        /// <summary>The controller clock as PNUs 64045-64049: hour, minute, day, month, year.</summary>
+        int[] ClockParts(DateTime now)
+        {
+            return new[] { now.Hour, now.Minute, now.Day, now.Month, now.Year };
+        }
+
         ushort ClockValue(int pnu)
         {
-            DateTime now = DateTime.Now + clockOffset;
-            int[] parts = { now.Hour, now.Minute, now.Day, now.Month, now.Year };
-            return (ushort)parts[pnu - 64045];
+            return (ushort)ClockParts(DateTime.Now + clockOffset)[pnu - 64045];
         }
 
         void SetClock(int pnu, ushort value)
         {
             DateTime now = DateTime.Now + clockOffset;
-            int[] parts = { now.Hour, now.Minute, now.Day, now.Month, now.Year };
+            int[] parts = ClockParts(now);
             parts[pnu - 64045] = value;
             try
             {

@@ -104,24 +104,19 @@ namespace EclDevice
             {
                 try
                 {
-                    byte[] start = Transport.ReadExactly(stream, 3);
-                    int length = EclController.RequestLength(start[1], start[2]);
-                    if (length == 0)
+                    byte[] frame = Transport.ReadRtuFrame(stream, EclController.RequestLength);
+                    if (frame == null)
                     {
                         serial.DiscardInBuffer();
                         continue;
                     }
-                    byte[] rest = Transport.ReadExactly(stream, length);
-                    byte[] frame = new byte[start.Length + rest.Length];
-                    start.CopyTo(frame, 0);
-                    rest.CopyTo(frame, start.Length);
                     byte[] pdu = Transport.RtuPdu(frame);
-                    if (start[0] != address && start[0] != 254)
+                    if (frame[0] != address && frame[0] != 254)
                         continue;
                     byte[] answer = Controller.Handle(pdu);
                     if (answer != null)
                     {
-                        byte[] reply = Transport.RtuFrame(start[0], answer);
+                        byte[] reply = Transport.RtuFrame(frame[0], answer);
                         stream.Write(reply, 0, reply.Length);
                     }
                 }

@@ -162,11 +162,11 @@ namespace Modbus.Device
         /// The PDU length of an answer once its first bytes are known: an exception has one byte,
         /// a single-register write echoes four, every other answer starts with its byte count.
         /// </summary>
-        public static int AnswerLength(byte[] start)
+        public static int AnswerLength(byte code, byte next)
         {
-            if ((start[0] & 0x80) != 0) return 2;
-            if (start[0] == WriteSingleRegisterCode) return 5;
-            return 2 + start[1];
+            if ((code & 0x80) != 0) return 2;
+            if (code == WriteSingleRegisterCode) return 5;
+            return 2 + next;
         }
     }
 
@@ -226,12 +226,7 @@ namespace Modbus.Device
             stream.Write(frame, 0, frame.Length);
             if (!awaitResponse)
                 return null;
-            byte[] start = Transport.ReadExactly(stream, 3);
-            byte[] rest = Transport.ReadExactly(stream, AnswerLength(new byte[] { start[1], start[2] }));
-            byte[] answer = new byte[start.Length + rest.Length];
-            start.CopyTo(answer, 0);
-            rest.CopyTo(answer, start.Length);
-            return Transport.RtuPdu(answer);
+            return Transport.RtuPdu(Transport.ReadRtuFrame(stream, AnswerLength));
         }
 
         public override void Dispose()
@@ -265,6 +260,22 @@ namespace Modbus.Device
                 done += n;
             }
             return buffer;
+        }
+
+        /// <summary>
+        /// Reads one RTU frame: slave, function code and the next byte tell the PDU length
+        /// (pduLength of code and next byte; 0 for an unknown code, which gives null).
+        /// </summary>
+        public static byte[] ReadRtuFrame(Stream stream, Func<byte, byte, int> pduLength)
+        {
+            byte[] start = ReadExactly(stream, 3);
+            int length = pduLength(start[1], start[2]);
+            if (length == 0)
+                return null;
+            byte[] frame = new byte[1 + length + 2];
+            start.CopyTo(frame, 0);
+            ReadExactly(stream, length).CopyTo(frame, start.Length);
+            return frame;
         }
 
         public static ushort Crc16(byte[] data, int length)
