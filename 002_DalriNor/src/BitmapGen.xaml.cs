@@ -112,6 +112,13 @@ namespace DalriNor
 
         public void UpdateImage()
         {
+            // A closed device (Connection.Show sets it to null) ends the live view as its X button does.
+            if (MainWindow.Device == null)
+            {
+                Button_Click_Close(null, null);
+                return;
+            }
+
             NumberOfGraphs.Text = MainWindow.graphList.Count.ToString();
 
             // Stop polling while this update runs so no tick starts a second update; each branch
@@ -283,7 +290,7 @@ namespace DalriNor
                 Trace.Instance.AddTraceLine("Save bitmap", TraceLevel.DEBUG);
                 SaveSnap_Click(sender, e);
             }
-            if (MainWindow.Device.IsConnected == false)
+            if (MainWindow.Device == null || MainWindow.Device.IsConnected == false)
             {
                 return;
             }

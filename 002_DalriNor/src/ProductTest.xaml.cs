@@ -61,6 +61,12 @@ namespace DalriNor
         /// </summary>
         private void StartBtn_Click(object sender, RoutedEventArgs e)
         {
+            // The next button opens this page before a setup is chosen (or with a folder selected).
+            if (!File.Exists(MainWindow.ProductfilePath))
+            {
+                TestStatus.Text = "No production setup has been chosen in the product selector";
+                return;
+            }
             Connection connection = MainWindow.thePresenter.connection1;
             bool connected = connection.ProbeTestConnection();
             if (connected)

@@ -160,10 +160,10 @@ namespace ECL.Tests
             {
                 ECL_configuration model = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile);
                 c.Device.WriteDatapoint(model.Param.Single(p => p.PNU == "11011").datapoint, 22.5);
-                c.Device.WriteDatapoint(model.Param.Single(p => p.PNU == "10302").datapoint, -3.25);
+                c.Device.WriteDatapoint(model.Param.Single(p => p.PNU == "10302").datapoint, -1.15);
                 Assert.Equal(225, c.Controller[11011]);
                 Assert.Equal(0xFFFF, c.Controller[10302]);
-                Assert.Equal(unchecked((ushort)-325), c.Controller[10303]);
+                Assert.Equal(unchecked((ushort)-115), c.Controller[10303]);
 
                 Datapoint build = c.Device.AddDatapoint("Build", 8, 1, true, "");
                 SlaveException refused = Assert.Throws<SlaveException>(() => c.Device.WriteDatapoint(build, 1));

@@ -570,11 +570,11 @@ namespace DranoLix.ModbusCom
                 ushort uiv = 0;
                 if (dp.DataType == "I32")
                 {
-                    // The cast truncates toward zero, so 215.7 becomes 215. The high word goes to
+                    // Convert.ToInt32 rounds to nearest, so 215.7 becomes 216. The high word goes to
                     // the PNU and the low word to the next one: -2 is 0xFFFFFFFE, written as
                     // 0xFFFF then 0xFFFE. These are two separate requests, so a failure between
                     // them leaves only the high word updated.
-                    Int32 ii = ((Int32)realValue);
+                    Int32 ii = Convert.ToInt32(realValue);
                     uiv = (ushort)(ii >> 16);
                     Master.WriteSingleRegister(slaveId, address, uiv);
                     uiv = (ushort)(ii);
@@ -583,7 +583,7 @@ namespace DranoLix.ModbusCom
                 }
                 else if (dp.DataType == "UI32")
                 {
-                    UInt32 ii = ((UInt32)realValue);
+                    UInt32 ii = Convert.ToUInt32(realValue);
                     uiv = (ushort)(ii >> 16);
                     Master.WriteSingleRegister(slaveId, address, uiv);
                     uiv = (ushort)(ii);
