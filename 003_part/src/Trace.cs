@@ -79,7 +79,7 @@ public class Trace
         }
 
         DateTime t = DateTime.Now;
-        trace_file_name = trace_file_name + t.ToString("yyyyMMdd_HHmms") + " trace.txt";
+        trace_file_name = trace_file_name + t.ToString("yyyyMMdd_HHmmss") + " trace.txt";
 
         try
         {

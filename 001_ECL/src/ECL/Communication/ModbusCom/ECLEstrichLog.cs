@@ -57,7 +57,7 @@ namespace ECL.Communication.ModbusCom
                 fName = FileName;
             }
             else
-                fName = AppDomain.CurrentDomain.BaseDirectory + @"Logfiles\ECL_" + DateTime.Now.ToString("yyyyMMdd_HHmms") + "_extended_log.csv";
+                fName = AppDomain.CurrentDomain.BaseDirectory + @"Logfiles\ECL_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_extended_log.csv";
 
 
             string file = raw.getString(fileNo);

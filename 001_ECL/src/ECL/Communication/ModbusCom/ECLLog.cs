@@ -88,7 +88,7 @@ namespace ECL.Communication.ModbusCom
                 fName = FileName;
             }
             else
-                fName = AppDomain.CurrentDomain.BaseDirectory + @"Logfiles\" + DateTime.Now.ToString("yyyyMMdd_HHmms") + " log.csv";
+                fName = AppDomain.CurrentDomain.BaseDirectory + @"Logfiles\" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + " log.csv";
 
             ushort[] pnus = raw.getPNUs();
 
