@@ -98,6 +98,10 @@ namespace ECL.Tests
                 Assert.Null(energy.Value);
                 Assert.Equal(model.Param.Count, c.Device.Datapoints.Count);
                 Assert.Equal(102, model.Param.Count);
+
+                // ReadAtOnce reads each point from the controller as it is made
+                ECL_configuration read = c.Device.LoadDatapointsFromXML(ControllerConnection.ReportFile, true);
+                Assert.Equal(21.0, read.Param.Single(p => p.PNU == "11011").datapoint.DValue);
             }
         }
 
@@ -206,6 +210,23 @@ namespace ECL.Tests
         [Fact]
         public void FloorDryingAndEventLogsAreReadAndSaved()
         {
+            // the records carry Unix (UTC) times, shown in local time: read them 5:30 ahead of UTC
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                ReadFloorDryingAndEventLogs();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        static void ReadFloorDryingAndEventLogs()
+        {
             using (ControllerConnection c = new ControllerConnection())
             {
                 ECLEstrichLog drying = c.Device.PrepareEstrichLog();
@@ -223,6 +244,8 @@ namespace ECL.Tests
                 Assert.Equal(new float[] { 11201, 11202, 11209 }, drying.GetLogInContainer(0).Header);
                 Assert.Equal(24, drying.GetLogInContainer(0).Data.Count);
                 Assert.Equal(new float[] { 452, 309, 32 }, drying.GetLogInContainer(0).Data[0].values);
+                // one record an hour, the last one an hour before the controller started
+                Assert.InRange(DateTime.Now - drying.GetLogInContainer(0).Data[23].date_time, TimeSpan.FromHours(1), TimeSpan.FromMinutes(125));
 
                 ECLEstrichLog events = c.Device.PrepareEstrichLog();
                 while (c.Device.Read_ECL_Estrichlog_Async(events, 60007))

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using DranoLix;
+using ECL.Communication.ModbusCom;
 using ECL.Communication.RawLogConverter;
 using Xunit;
 
@@ -111,6 +113,32 @@ namespace ECL.Tests
             lines = scaled.getString().Split("\r\n");
             Assert.StartsWith("Date & Time;N11;N12;N13;N14;", lines[0]);
             Assert.Equal(new[] { "10", "30", "50" }, lines[1].Split(';').Skip(1).Take(3));
+        }
+
+        [Fact]
+        public void AnEventLogShorterThanAChunkIsConverted()
+        {
+            byte[] frame = { 0x53, 21, 1, 2, 100, 0, 0, 0, 0, 3, 0, 0, 0, 0, 1, 0, 2, 0, 3, 0, (byte)'O', (byte)'n', (byte)'!', 21, 0x45 };
+            ECLEstrichLog events = new ECLEstrichLog();
+            events.my_b_list.AddRange(frame);
+            events.Integrate(null);
+            events.FileName = Path.GetTempFileName();
+            Assert.True(events.SaveLogToFile(60007));
+            string[] lines = File.ReadAllLines(events.FileName);
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith("\t100\t0\t0\t3\t1\t2\t3 FormatTestStr:On ", lines[1]);
+        }
+
+        [Fact]
+        public void DatapointNamesTheChangedPropertyAndKeepsItsType()
+        {
+            Datapoint point = new Datapoint(new Device(), "Flow", 11201, 10, "C", true, -1, "UI32");
+            Assert.Equal("UI32", point.DataType);
+            List<string> changed = new List<string>();
+            point.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            point.Name = "Return";
+            point.DValue = 4;
+            Assert.Equal(new[] { "Name", "DValue" }, changed);
         }
 
         [Fact]

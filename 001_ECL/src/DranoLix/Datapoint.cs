@@ -48,7 +48,7 @@ namespace DranoLix
                         ValueChanged(this);
 
 
-                 RaiseChangedEvent("Value");
+                 RaiseChangedEvent("DValue");
                 }
 
             }
@@ -63,7 +63,7 @@ namespace DranoLix
         {
  	        if (PropertyChanged != null)
             {
-                PropertyChangedEventArgs args = new PropertyChangedEventArgs("DValue");
+                PropertyChangedEventArgs args = new PropertyChangedEventArgs(property);
                 PropertyChanged(this, args);
             }
         }
@@ -85,7 +85,7 @@ namespace DranoLix
             Unit = unit;
             Writeable = writable;
             LogInterval = LogintervalInMinutes;
-            m_data_type = data_type;
+            DataType = data_type;
 
         }
         public void LogNow()

@@ -854,6 +854,7 @@ namespace DranoLix.ModbusCom
             catch
             {
                 Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch", Trace.TraceLevel.error);
+                throw;
             }
         }
 
@@ -944,12 +945,13 @@ namespace DranoLix.ModbusCom
         public Bitmap GetBitmap()
         {
             List<byte> list2 = new List<byte>(0);
+            Bitmap b = null;
             try
             {
                 int zoom = 2;
 
                 // The 128x96 one-bit display is drawn at twice the size, so the bitmap is 256x192.
-                Bitmap b = new Bitmap(128 * zoom, 96 * zoom);
+                b = new Bitmap(128 * zoom, 96 * zoom);
 
                 // 12 reads of 64 registers give 12 x 64 x 2 = 1536 bytes, exactly 128 x 96 / 8
                 // bits.
@@ -1000,6 +1002,8 @@ namespace DranoLix.ModbusCom
             catch (Exception e)
             {
                 int bb = list2.Count;
+                if (b != null)
+                    b.Dispose();
                 NoteErrorExchange();
                 int GeneralModbusDeviceExceptiohandled = GeneralModbusDeviceExceptionHandler(e);
                 // A handler code of 0 or 1 returns null instead of throwing, so callers must
@@ -1266,7 +1270,7 @@ namespace DranoLix.ModbusCom
             ECL_configuration conf = new ECL_configuration();
             StringReader sr = new StringReader(MakePNUFileReadable(path));
             conf.ReadXml(sr);
-            LoadFromModel(conf);
+            LoadFromModel(conf, ReadAtOnce);
             return conf;
         }
 

@@ -16,7 +16,7 @@ namespace ECL.Communication.RawLogConverter
         const int Samples_in_set = 14;
         /// <summary>
         /// Each page is 4 bytes timestamp, 4 bytes sequence number, 8 samples of 2 + 14*2 = 30
-        /// bytes and 8 filler bytes, 248 bytes in all.
+        /// bytes and 8 filler bytes, 256 bytes in all.
         /// </summary>
         const int Samples_per_page = 8;
         const int filler_byte_size = 8;
@@ -97,10 +97,9 @@ namespace ECL.Communication.RawLogConverter
             for (int x = 0; x < 2048; x++)
             {
 
-                // Stops when fewer than 240 bytes remain, which is smaller than a page's 248, so a
-                // trailing page can still run its sample reads past the end and throw unless the
-                // inner loop's bounds check stops it.
-                if (read_pointer + HeaderSize > input_raw_log_byte_array.Length)
+                // Stops when fewer bytes remain than a page's time, sequence number and samples,
+                // so a truncated last page is not read.
+                if (read_pointer + 8 + Samples_per_page * (2 + 2 * Samples_in_set) > input_raw_log_byte_array.Length)
                 {
                     break;
                 }
