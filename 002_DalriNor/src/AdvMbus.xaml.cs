@@ -68,10 +68,10 @@ namespace DalriNor
                 MbusExpert.Visibility = Visibility.Visible;
             }
 
-            // The page subscribes each time it is shown, so a later lock change is reapplied
-            // through EnsureUI_control.
+            // The page subscribes each time it is shown and unsubscribes when hidden, so a later
+            // lock change is reapplied through EnsureUI_control.
             if (MainWindow.Device != null) MainWindow.Device.PropertyChanged += new PropertyChangedEventHandler(ModbusDevice_PropertyChanged);
-            if (!MainWindow.Device.IsConnected)
+            if (MainWindow.Device == null || !MainWindow.Device.IsConnected)
                 NavigationControl(true);
             else
                 NavigationControl(false);
@@ -85,6 +85,7 @@ namespace DalriNor
 
         public void Hide()
 		{
+            if (MainWindow.Device != null) MainWindow.Device.PropertyChanged -= ModbusDevice_PropertyChanged;
             DynoAnimator.RunSlideFunction(this, 0, -2000, 800, "x", 7);
             // The short sleep lets the slide-out start before the page is hidden.
             Thread.Sleep(250);
@@ -253,10 +254,12 @@ namespace DalriNor
         {
             myStatus.Text = "Wait";
 
-            // Any exception in the three steps, including a bad address entry, ends as "Failed"
-            // plus a trace line. In that case ExitGatewayMode is skipped.
+            // Any exception in the three steps ends as "Failed" plus a trace line, and then
+            // ExitGatewayMode is skipped. A bad address entry fails before gateway mode is entered.
             try
             {
+                byte.Parse(CurrentAdr.Text);
+                byte.Parse(NewAdr.Text);
                 this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, new Action(delegate
                 {
                     EnsureGatewayMode();
@@ -510,6 +513,8 @@ namespace DalriNor
         {
             try
             {
+                // A bad address entry fails before gateway mode is entered.
+                byte.Parse(CurrentAdrReset.Text);
                 this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, new Action(delegate
                 {
                     EnsureGatewayMode();
@@ -647,6 +652,8 @@ namespace DalriNor
         {
             try
             {
+                // A bad address entry fails before gateway mode is entered.
+                byte.Parse(CurrentAdrReset.Text);
                 this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, new Action(delegate
                 {
                     EnsureGatewayMode();

@@ -180,6 +180,8 @@ namespace DalriNor
                         }
                         catch (Exception e)
                         {
+                            // A frame that cannot be shown counts as a failed read and keeps polling.
+                            timer.IsEnabled = true;
                             Trace.Instance.AddTraceLine("Image updated, picture excep " + e.Message, TraceLevel.DEBUG);
                         }
                     }
@@ -215,11 +217,8 @@ namespace DalriNor
 
             MainWindow.Device.WriteSinglePnu(60057, 1);
             Trace.Instance.AddTraceLine("Dial push", TraceLevel.DEBUG);
-            // UpdateImage may leave the timer off after a lost connection, but the next line
-            // switches it back on either way.
+            // UpdateImage restarts the timer, or leaves it off after a lost connection.
             UpdateImage();
-            // Restart timer
-            timer.IsEnabled = true;
         }
 
         private void RotLeft_Click(object sender, RoutedEventArgs e)
@@ -232,8 +231,6 @@ namespace DalriNor
             MainWindow.Device.WriteSinglePnu(60056, 1);
             Trace.Instance.AddTraceLine("Dial +1", TraceLevel.DEBUG);
             UpdateImage();
-            // Restart timer
-            timer.IsEnabled = true;
         }
 
         private void RotRight_Click(object sender, RoutedEventArgs e)
@@ -244,13 +241,12 @@ namespace DalriNor
             MainWindow.Device.WriteSinglePnu(60056, -1);
             Trace.Instance.AddTraceLine("Dial -1", TraceLevel.DEBUG);
             UpdateImage();
-            // Restart timer
-            timer.IsEnabled = true;
         }
 
         private void Wink_Click(object sender, RoutedEventArgs e)
         {
-            // Unlike the dial handlers, this leaves the timer state to UpdateImage.
+            // Unlike the dial handlers, this does not stop the timer before the write; UpdateImage
+            // sets its state.
             MainWindow.Device.WriteSinglePnu(2097, 3);
             UpdateImage();
         }
@@ -266,9 +262,9 @@ namespace DalriNor
             dlg.FilterIndex = 4;
             if (dlg.ShowDialog() == false) return;
 
-            // Bitmap.Save(string) writes PNG whatever the chosen extension or filter. The timer is
-            // switched on afterwards even if it was stopped after a lost connection.
-            lastBitmap.Save(dlg.FileName);
+            // The file is written in the format of the chosen filter. The timer is switched on
+            // afterwards even if it was stopped after a lost connection.
+            lastBitmap.Save(dlg.FileName, new[] { System.Drawing.Imaging.ImageFormat.Bmp, System.Drawing.Imaging.ImageFormat.Jpeg, System.Drawing.Imaging.ImageFormat.Gif, System.Drawing.Imaging.ImageFormat.Png }[dlg.FilterIndex - 1]);
             timer.IsEnabled = true;
         }
 

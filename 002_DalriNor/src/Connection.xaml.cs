@@ -976,7 +976,7 @@ namespace DalriNor
         /// call. Otherwise the previous result is reused.
         /// </summary>
         private string [] last_port = null;
-        private List<COMPortInfo> last_comPort = null;
+        private List<COMPortInfo> last_comPort = new List<COMPortInfo>();
         private void UpdateSerialList()
         {
             var sw = MainWindow.StopWatch.ElapsedMilliseconds;

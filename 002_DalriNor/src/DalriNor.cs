@@ -71,13 +71,13 @@ namespace DalriNor
                 return arrangeSize;
 
             // Any failure, such as the presenter or list view not existing yet, falls back to
-            // returning the requested size.
+            // returning the requested size, with the children already arranged.
             try
             {
 
-                Size s = MainWindow.thePresenter.productselector.ProductListView.RenderSize;
-
                 Size arrangesize = base.ArrangeOverride(arrangeSize);
+
+                Size s = MainWindow.thePresenter.productselector.ProductListView.RenderSize;
 
                 double itemWidth = 0;
                 double itemHeight = 0;

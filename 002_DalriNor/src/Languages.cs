@@ -69,6 +69,7 @@ namespace DalriNor
                 if (sr == null)
                     return;
                 string[] lines = File.ReadAllLines(filename);
+                sr.Close();
                 // Row 0 holds column names such as "Text_English", and row 1 holds each column's
                 // numeric language ID.
                 string[] cols = lines[0].Split(seps);
@@ -128,8 +129,8 @@ namespace DalriNor
                 int n = 0;
                 foreach (string row in lines)
                 {
-                    // Only rows that start with a digit are data rows.
-                    if (char.IsDigit(row[0]))
+                    // Only rows that start with a digit are data rows; blank rows are skipped.
+                    if (row != "" && char.IsDigit(row[0]))
                     {
                         cols = row.Split(seps);
                         int num = 0;
@@ -165,6 +166,7 @@ namespace DalriNor
             string filename = AppDomain.CurrentDomain.BaseDirectory + "\\Language\\Group texts.txt";
             sr = new StreamReader(filename, Encoding.Unicode);
             string[] lines = File.ReadAllLines(filename);
+            sr.Close();
             string[] cols = lines[0].Split(seps);
             // In this file English is always column 2, whatever the header says.
             const int colEN = 2;
@@ -181,7 +183,7 @@ namespace DalriNor
             int n = 0;
             foreach (string row in lines)
             {
-                if (char.IsDigit(row[0]))
+                if (row != "" && char.IsDigit(row[0]))
                 {
                     cols = row.Split(seps);
                     int num = 0;
@@ -210,6 +212,7 @@ namespace DalriNor
             string filename = AppDomain.CurrentDomain.BaseDirectory + "\\Language\\Tool texts.txt";
             sr = new StreamReader(filename, Encoding.Unicode);
             string[] lines = File.ReadAllLines(filename);
+            sr.Close();
             string[] cols = lines[0].Split(seps);
             // In this file English is always column 4, and entries are keyed by the resource name
             // in column 1.
@@ -227,7 +230,7 @@ namespace DalriNor
 
             foreach (string row in lines)
             {
-                if (char.IsDigit(row[0]))
+                if (row != "" && char.IsDigit(row[0]))
                 {
                     cols = row.Split(seps);
                     try

@@ -546,7 +546,7 @@ namespace DalriNor
                         if (updateAvailable == true)
                         {
                             UpdateText.Visibility = Visibility.Visible;
-                            UpdateText.ToolTip = "New update available, version " + current_tool_ver + "\r" + direct_update_link.AbsoluteUri;
+                            UpdateText.ToolTip = "New update available, version " + current_tool_ver + "\r" + (direct_update_link != null ? direct_update_link.AbsoluteUri : "");
                             // Only a newer version stops the loop; a site that answers with the
                             // same or an older version lets the next site be tried.
                             break;
@@ -786,6 +786,7 @@ namespace DalriNor
                 {
                     reading.SetValue(reg, defaultvalue, RegistryValueKind.String);
                 }
+                reading.Close();
                 // An absent value leaves temp_val null; ToString then throws into the catch below,
                 // so val keeps defaultvalue. The default is written back only when it is
                 // non-empty.
@@ -860,6 +861,7 @@ namespace DalriNor
                 }
                
                 reading.SetValue(key, value);
+                reading.Close();
             }
             catch
             {

@@ -166,7 +166,10 @@ namespace DalriNor
                     //read all parameters
                     if (MainWindow.Device != null)
                     {
+                        MainWindow.Device.PropertyChanged -= ModbusDevice_PropertyChanged;
                         MainWindow.Device.PropertyChanged += ModbusDevice_PropertyChanged;
+                        if (connection_check_timer != null)
+                            connection_check_timer.Stop();
                         connection_check_timer = new DispatcherTimer();
                         connection_check_timer.Tick += new EventHandler(ConnectionCheck);
                         connection_check_timer.Interval = TimeSpan.Parse("0:0:0.25");
@@ -311,12 +314,15 @@ namespace DalriNor
                     mbus_setup_old = new List<int>(0);
                     foreach (var item in modbus_settings)
                     {
-                        // Empty values are skipped when building the snapshot but count as 0 in
-                        // the comparison below. That leaves the list shorter than modbus_settings,
-                        // and the resulting index error is swallowed by the empty catch.
+                        // Empty values count as 0 here as in the comparison below, so the
+                        // snapshot holds one value per setup PNU.
                         if ("" != item.Value)
                         {
                             mbus_setup_old.Add(int.Parse(item.Value));
+                        }
+                        else
+                        {
+                            mbus_setup_old.Add(0);
                         }
                     }
                     mbus_setup_changed = true;
@@ -368,12 +374,11 @@ namespace DalriNor
                 DONOTHANDLETHISEVENT = true;
             }
 
-            // The meter template list is built once per control lifetime. Its MAX and Storage
-            // entries depend on the build number of the device connected when it is first built.
-            if (mbus_config == null)
+            // The meter template list is built once per control lifetime, on the first rebuild
+            // with a device. Its MAX and Storage entries depend on that device's build number;
+            // without a device no M-bus rows are generated below.
+            if (mbus_config == null && MainWindow.Device != null)
             {
-                // This dereferences Device without a null check, so the first rebuild needs a
-                // connected device.
                 ushort build = MainWindow.Device.DeviceBuildNum;
 
                 mbus_config = new List<MbusConfig>();
@@ -883,6 +888,7 @@ namespace DalriNor
             catch (Exception e)
             {
                 string msg =e.Message;
+                Trace.Instance.AddTraceLine("ReadSelectedParameters catch:" + msg, TraceLevel.Error);
             }
 
             StopReading = false;

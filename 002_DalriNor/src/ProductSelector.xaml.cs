@@ -197,6 +197,9 @@ namespace DalriNor
                     if (!i.Extension.Contains("ecl"))
                         continue;
                     ECL_configuration myECL_configuration = new ECL_configuration();
+                    // Any failure while reading the file or checking ProductionInfo drops the file
+                    // from the list.
+                    try {
                     StringReader tmpinput =new StringReader(DranoLix.ModbusCom.ModbusDevice.MakePNUFileReadable(i.FullName));
                     System.Xml.XmlReaderSettings xmlSettings = new System.Xml.XmlReaderSettings();
                     // DTDs are prohibited and there is no resolver, so parsing never fetches
@@ -204,8 +207,6 @@ namespace DalriNor
                     xmlSettings.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
                     xmlSettings.XmlResolver = null;
                     myECL_configuration.ReadXml(System.Xml.XmlReader.Create(tmpinput, xmlSettings));
-                    // Any failure while checking ProductionInfo drops the file from the list.
-                    try { 
                     // A file is listed only if its first ProductionInfo entry exists and has a
                     // non-empty Application.
                     if (myECL_configuration.ProductionInfo == null || myECL_configuration.ProductionInfo.Count() == 0 || myECL_configuration.ProductionInfo[0] == null)
@@ -272,7 +273,7 @@ namespace DalriNor
             // The ListView is bound to products_list, and a plain List raises no change events.
             // Assigning a new list through the setter is what refreshes the view. Callers clear
             // the list before rebuilding, so Count == 0 forces that replacement.
-            if (products_list.Count == 0 || products_list.Count != tmp_product_list.Count)// rebuild of list is needed
+            if (products_list.Count == 0 || rebuild_needed)// rebuild of list is needed
             {
                 products_list.Clear();
                 products_list = tmp_product_list;

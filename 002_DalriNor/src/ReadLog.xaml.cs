@@ -214,11 +214,12 @@ namespace DalriNor
         private static List<ECLLogFile> LoadECLLogFile(string fileName, List<string> pnusInHeader, List<double> pnusInHeaderAsNumbers)
         {
             List<ECLLogFile> eclLogFile = new List<ECLLogFile>();
+            FileStream fs = null;
             try
             {
                 Stopwatch s = new Stopwatch();
                 s.Start();
-                FileStream fs = new FileStream(fileName, FileMode.Open);
+                fs = new FileStream(fileName, FileMode.Open);
                 StreamReader sr = new StreamReader(fs);
                 string currentLine = "";
                 // The first line is the header. Columns are split on ';' or a tab, so files
@@ -230,9 +231,8 @@ namespace DalriNor
 
                 for (int j = 0; j < varNames.Length; j++)
                 {
-                    // Date, PNU_0 and empty columns are left out of pnusInHeader. The data rows
-                    // below still index by raw header column, so one list position can differ from
-                    // the other.
+                    // Date, PNU_0 and empty columns are left out of pnusInHeader, and the data rows
+                    // below keep the same columns in the same order.
                     if (!varNames[j].Contains("Date & Time") && !varNames[j].Contains("PNU_0") && !varNames[j].Contains("Time & Date") && !varNames[j].Equals(""))
                     {
                         pnusInHeader.Add(varNames[j]);
@@ -252,26 +252,27 @@ namespace DalriNor
                     }
                 }
 
-                Trace.Instance.AddTraceLine("pnusInHeader[1]: " + pnusInHeader[1], 0);
+                Trace.Instance.AddTraceLine("pnusInHeader: " + string.Join(", ", pnusInHeader), 0);
                 Trace.Instance.AddTraceLine("LoadECLLogFile, elapsed: " + s.ElapsedMilliseconds, 0);
 
-                // Every row is padded to 14 values. Columns past the header width are set to 0,
-                // and PNU_0 columns keep the default 0.
-                int gr = 14;
+                // Every row holds at least 14 values, one per pnusInHeader entry in its order; the
+                // rest stay 0.
+                int gr = Math.Max(14, varNames.Length);
                 while ((currentLine = sr.ReadLine()) != null)
                 {
                     string[] vars = currentLine.Split(new char[] { ';', '\t' });
                     DateTime dt = DateTime.Parse(vars[0]);
                     double[] d = new double[gr];
+                    int k = 0;
                     for (int j = 0; j < gr; j++)
                     {
                         // Data starts at column 1, because column 0 holds the date and time.
                         // Header length minus 2 limits how many columns are read.
                         if (j < varNames.Length - 2)
                         {
-                            if (!varNames[j + 1].Contains("PNU_0"))
+                            if (!varNames[j + 1].Contains("Date & Time") && !varNames[j + 1].Contains("PNU_0") && !varNames[j + 1].Contains("Time & Date") && !varNames[j + 1].Equals(""))
                             {
-                                d[j] = double.Parse(vars[j + 1]);
+                                d[k++] = double.Parse(vars[j + 1]);
                             }
                         }
                         else
@@ -291,6 +292,11 @@ namespace DalriNor
             catch (Exception e)
             {
                 Trace.Instance.AddTraceLine("LoadECLLogFile failed: " + e, 0);
+                // The stream is closed on failure as well.
+                if (fs != null)
+                {
+                    fs.Close();
+                }
             }
 
             return eclLogFile;
@@ -309,7 +315,7 @@ namespace DalriNor
                 sr = new StreamReader(fs);
                 string currentLine = "";
 
-                if (extendedLogType == 0) //standard Estrich log
+                if (extendedLogType == 1) //standard Estrich log
                 {
                     int gr = 14;
 
@@ -398,7 +404,7 @@ namespace DalriNor
                         }
                     }
                 }
-                else if (extendedLogType == 1) //extended log
+                else if (extendedLogType == 2) //extended log
                 {
                     int gr = 14;
                     Boolean estrichSetupBegin = false;
@@ -675,9 +681,9 @@ namespace DalriNor
                     }
 
                     // Stored values are divided by this factor before plotting. A raw value of 215
-                    // with a factor of 10 is plotted as 21.5. A zero factor is replaced by 1.0, so
-                    // no value is ever divided by zero.
-                    if (row.datapoint.ScalingFactor != 0) //NOTE: these factors will differ per PNU
+                    // with a factor of 10 is plotted as 21.5. A zero factor, or a row without a
+                    // datapoint, gives 1.0, so no value is ever divided by zero.
+                    if (row.datapoint != null && row.datapoint.ScalingFactor != 0) //NOTE: these factors will differ per PNU
                     {
                         divideBy.Add((double)row.datapoint.ScalingFactor); //should not be 0, can be E0, E2 or E3
                     }
@@ -919,7 +925,7 @@ namespace DalriNor
             }
 
             // The timer refreshes the button states every 10 s. A new timer is created on each
-            // Show while a device is connected.
+            // Show while a device is connected, and Hide stops it.
             if (MainWindow.Device != null)
             {
                 regularUpdate_timer = new System.Windows.Threading.DispatcherTimer();
@@ -961,7 +967,7 @@ namespace DalriNor
                 GraphEstrichContainer_Loaded(null, null, MainWindow.globalLogContainer.GetLogContainer(ExtendedLogCombo.SelectedIndex));
 
                 // The type is set after drawing. It is read when Estrich log files are loaded.
-                if (MainWindow.globalLogContainer.GetLogContainer(ExtendedLogCombo.SelectedIndex).Header_Info.Contains("_Estrich_"))
+                if (MainWindow.globalLogContainer.GetLogContainer(ExtendedLogCombo.SelectedIndex).Header_Info != null && MainWindow.globalLogContainer.GetLogContainer(ExtendedLogCombo.SelectedIndex).Header_Info.Contains("_Estrich_"))
                 {
                     extendedLogType = 2;
                 }
@@ -974,6 +980,9 @@ namespace DalriNor
 
         public void Hide()
         {
+            // Show starts a new timer while a device is connected.
+            if (regularUpdate_timer != null)
+                regularUpdate_timer.Stop();
             DynoAnimator.RunSlideFunction(this, 0, -2000, 800, "x", 7);
             // The sleep blocks the UI thread briefly before the control is hidden.
             System.Threading.Thread.Sleep(250);
@@ -1220,7 +1229,8 @@ namespace DalriNor
                 for (int i = 0; i < MainWindow.globalLogContainer.Size(); i++)
                 {
                     char[] ca = new char[] { ' ', '\t' };
-                    string[] str = MainWindow.globalLogContainer.GetLogContainer(i).Header_Info.Split(ca);
+                    string headerInfo = MainWindow.globalLogContainer.GetLogContainer(i).Header_Info;
+                    string[] str = headerInfo == null ? new string[0] : headerInfo.Split(ca);
                     string tempstr = "";
                     if (str.Length != 0)
                     {
@@ -1252,6 +1262,10 @@ namespace DalriNor
                         }
 
                         ExtendedLogCombo.Items.Add(tempstr);
+                    }
+                    else
+                    {
+                        ExtendedLogCombo.Items.Add("Empty log");
                     }
                 }
 
@@ -1391,9 +1405,8 @@ namespace DalriNor
                 {
                     char[] ca = new char[] { ' ', '\t' };
                     string headerInfo = MainWindow.globalLogContainer.GetLogContainer(i).Header_Info;
-                    // A container without Header_Info gives an empty word list here and is left
-                    // out of the combo. This differs from the ECL read path, which splits
-                    // Header_Info directly.
+                    // A container without Header_Info gives an empty word list here and is listed
+                    // as an empty log, so the combo's indices stay those of the containers.
                     string[] str = headerInfo == null ? new string[0] : headerInfo.Split(ca);
                     string tempstr = "";
                     if (str.Length != 0)
@@ -1425,6 +1438,10 @@ namespace DalriNor
                         }
 
                         ExtendedLogCombo.Items.Add(tempstr);
+                    }
+                    else
+                    {
+                        ExtendedLogCombo.Items.Add("Empty log");
                     }
                 }
 

@@ -266,11 +266,13 @@ namespace DalriNor
             //BEFORE LOAD
             MainWindow.Device.LoadFromModel(MainWindow.ECLDataModel, false, false);
             //AFTER LOAD
-            if (MainWindow.ImperfectModelMactch)
+            // The files just matched by checkModelMatch count too, since callers set the flag
+            // only after this load.
+            if (MainWindow.ImperfectModelMactch || !IsLoadMatchPerfect())
             {
                 // DeviceInfo[0] is the row added just above, when the model held no DeviceInfo
                 // rows before.
-                MainWindow.ECLDataModel.DeviceInfo[0].ImperfectModelMatch = MainWindow.ImperfectModelMactch.ToString();
+                MainWindow.ECLDataModel.DeviceInfo[0].ImperfectModelMatch = bool.TrueString;
             }
             if (MainWindow.UnknownModelMatch)
             {

@@ -58,16 +58,16 @@ namespace DalriNor
         /// </summary>
         public void Show()
         {    
-            modified = false;
             // Uses an empty default here, unlike the report loader's default, so the editor shows
             // only what was saved.
             string template = MainWindow.GetRegistryKey("DescriptionTemplate", "");
             DescriptionTemplate.Text = template;
+            // Cleared after the template is loaded, since loading it raises TextChanged.
+            modified = false;
             UpdateDescriptionExample();
             if (MainWindow.Device != null)
             {
-                // A handler is added on every Show and never removed, so repeated shows call the
-                // handler more than once.
+                // Added on every Show and removed by Hide.
                 MainWindow.Device.PropertyChanged += ModbusDevice_PropertyChanged;
             }
             if (MainWindow.Device == null || !MainWindow.Device.IsConnected)
@@ -87,6 +87,8 @@ namespace DalriNor
         /// </summary>
         public void Hide()
         {
+            if (MainWindow.Device != null)
+                MainWindow.Device.PropertyChanged -= ModbusDevice_PropertyChanged;
             DynoAnimator.RunSlideFunction(this, 0, -2000, 800);
             System.Threading.Thread.Sleep(250);
             this.Visibility = Visibility.Hidden;
@@ -171,21 +173,26 @@ namespace DalriNor
                 {
                     foreach (var change in e.Changes.Where(tc => tc.AddedLength > 0))
                     {
-                        // Typed tabs and line breaks are stored as keywords, so the registry value
-                        // stays on one line. The caret moves right by the length difference: 4
-                        // more characters for a tab, 2 more for a line break.
+                        // Typed or pasted tabs and line breaks are stored as keywords, so the
+                        // registry value stays on one line; the other added characters stay. The
+                        // caret moves right by the length difference: 4 more characters for a tab,
+                        // 2 more for a line break.
                         string newText = box.Text.Substring(change.Offset, change.AddedLength);
                         if (newText.Contains("\t"))
                         {
-                            box.Select(change.Offset, change.AddedLength);
-                            box.SelectedText = "<tab>";
-                            selection += 4;
+                            box.Select(change.Offset, newText.Length);
+                            selection -= newText.Length;
+                            newText = newText.Replace("\t", "<tab>");
+                            box.SelectedText = newText;
+                            selection += newText.Length;
                         }
                         if (newText.Contains("\r\n"))
                         {
-                            box.Select(change.Offset, change.AddedLength);
-                            box.SelectedText = "<br>";
-                            selection += 2;
+                            box.Select(change.Offset, newText.Length);
+                            selection -= newText.Length;
+                            newText = newText.Replace("\r\n", "<br>");
+                            box.SelectedText = newText;
+                            selection += newText.Length;
 
                         }
                     }
