@@ -157,7 +157,7 @@ namespace DalriNor
         /// </summary>
         private void EnsureGatewayMode()
         {
-            Trace.Instance.AddTraceLine("Ensure GW", TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("Ensure GW", TraceLevel.NORMAL);
             ushort gw_mode = MainWindow.Device.ReadSinglePNU(5999)[0];
             if (gw_mode != 4)
             {
@@ -168,7 +168,7 @@ namespace DalriNor
                     ushort mode = MainWindow.Device.ReadSinglePNU(5998)[0];
                     if (mode == 0) break;
                     else if (gw_retry > 3)
-                        Trace.Instance.AddTraceLine("Enter GW retry " + gw_retry, TraceLevel.Configuration);
+                        Trace.Instance.AddTraceLine("Enter GW retry " + gw_retry, TraceLevel.NORMAL);
                     Thread.Sleep(250);
                 }
             }
@@ -184,7 +184,7 @@ namespace DalriNor
             byte _currentAdr = byte.Parse(CurrentAdr.Text);
             byte _newAdr = byte.Parse(NewAdr.Text);
 
-            Trace.Instance.AddTraceLine("Change M-bus adr " + _currentAdr + " -> " + _newAdr, TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("Change M-bus adr " + _currentAdr + " -> " + _newAdr, TraceLevel.NORMAL);
             var telegram = new List<byte>();
             telegram.Add(0x68);
             // The length is written twice, as the long frame requires. Six counts the bytes from
@@ -209,7 +209,7 @@ namespace DalriNor
             // The telegram goes into the gateway buffer first. Its length is then written to 5996,
             // and only then does 5994 = 1 start the send, so the order matters.
             MainWindow.Device.WriteGatewayTelegram(telegram.ToArray());
-            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             MainWindow.Device.WriteSinglePnu(5996, (short)telegram.Count);
             MainWindow.Device.WriteSinglePnu(5994, 1);
 
@@ -229,7 +229,7 @@ namespace DalriNor
             ushort bytecount = MainWindow.Device.ReadSinglePNU(5996)[0];
             var response_telegram = MainWindow.Device.ReadGatewayTelegram(20);
             response_telegram = response_telegram.Take(bytecount).ToArray();
-            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             if (0 == bytecount)
                 myStatus.Text = "No meter response";
             else if (1 == bytecount && 0xe5 == response_telegram[0])
@@ -247,7 +247,7 @@ namespace DalriNor
             else
                 MainWindow.Device.WriteSinglePnu(5994, 10);
 
-            Trace.Instance.AddTraceLine("Exit GW", TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("Exit GW", TraceLevel.NORMAL);
         }
 
         private void btnChangeMbus_Adr_Click(object sender, RoutedEventArgs e)
@@ -273,7 +273,7 @@ namespace DalriNor
             catch (Exception ex)
             {
                 myStatus.Text = "Failed";
-                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.Exception);
+                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.ERROR);
             }
         }
         /// <summary>
@@ -421,7 +421,7 @@ namespace DalriNor
                         catch (Exception ex)
                         {
                             var msg = ex.Message;
-                            Trace.Instance.AddTraceLine("Adv Selected Compressed catch:" + msg, TraceLevel.Exception);
+                            Trace.Instance.AddTraceLine("Adv Selected Compressed catch:" + msg, TraceLevel.ERROR);
                         }
                         foreach (var row in selected_rows)
                         {
@@ -452,12 +452,12 @@ namespace DalriNor
             var wp_parameter_list = MainWindow.ECLDataModel.Param.Where(n => Int32.Parse(n.PNU) >= 2165 && !(Int32.Parse(n.PNU) > 2228)).ToArray();
             String err_list = "";
             bool StopError = false;
-            Trace.Instance.AddTraceLine("WriteSelectedParameters (" + wp_parameter_list.Length + ")", TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("WriteSelectedParameters (" + wp_parameter_list.Length + ")", TraceLevel.NORMAL);
             for (int i = 0; i < wp_parameter_list.Length; i++)
             {
                 if (StopError)
                 {
-                    Trace.Instance.AddTraceLine("Write selected stopped by error", TraceLevel.Configuration);
+                    Trace.Instance.AddTraceLine("Write selected stopped by error", TraceLevel.NORMAL);
                     break;
                 }
 
@@ -497,13 +497,13 @@ namespace DalriNor
                 catch (Exception ex)
                 {
                     var msg = ex.Message;
-                    Trace.Instance.AddTraceLine("WriteSelectedParameters " + msg, TraceLevel.Error);
+                    Trace.Instance.AddTraceLine("WriteSelectedParameters " + msg, TraceLevel.ERROR);
                 }
             }
             if (err_list != "")
             {
                 MessageBox.Show(err_list, "Write errors");
-                Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.Error);
+                Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.ERROR);
             }
             // Re-reads afterwards, so the page shows what the controller actually holds.
             ReadComplteBtn_Click(null, null);
@@ -528,7 +528,7 @@ namespace DalriNor
             catch (Exception ex)
             {
                 myStatusChange.Text = "Failed";
-                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.Exception);
+                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.ERROR);
             }
         }
 
@@ -541,7 +541,7 @@ namespace DalriNor
             myStatusChange.Text = "Wait";
             byte _currentAdr = byte.Parse(CurrentAdrReset.Text);
 
-            Trace.Instance.AddTraceLine("Send NKE " + _currentAdr, TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("Send NKE " + _currentAdr, TraceLevel.NORMAL);
             var telegram = new List<byte>();
             telegram.Add(0x10);
             telegram.Add(0x40);
@@ -551,7 +551,7 @@ namespace DalriNor
             telegram.Add(temp);		// CS
             telegram.Add(0x16);
             MainWindow.Device.WriteGatewayTelegram(telegram.ToArray());
-            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             MainWindow.Device.WriteSinglePnu(5996, (short)telegram.Count);
             MainWindow.Device.WriteSinglePnu(5994, 1);
 
@@ -567,7 +567,7 @@ namespace DalriNor
             ushort bytecount = MainWindow.Device.ReadSinglePNU(5996)[0];
             var response_telegram = MainWindow.Device.ReadGatewayTelegram(20);
             response_telegram = response_telegram.Take(bytecount).ToArray();
-            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             if (0 == bytecount)
                 myStatusChange.Text = "No meter response";
             else if (1 == bytecount && 0xe5 == response_telegram[0])
@@ -597,7 +597,7 @@ namespace DalriNor
             {
 
             }
-            Trace.Instance.AddTraceLine("Send AppReset " + _currentAdr + " " + (_subCode.HasValue ? _subCode.Value.ToString() : ""), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("Send AppReset " + _currentAdr + " " + (_subCode.HasValue ? _subCode.Value.ToString() : ""), TraceLevel.NORMAL);
             telegram.Add(0x68);
             if (_subCode.HasValue)
             {
@@ -624,7 +624,7 @@ namespace DalriNor
             telegram.Add(temp);		// CS
             telegram.Add(0x16);
             MainWindow.Device.WriteGatewayTelegram(telegram.ToArray());
-            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW send telegram: " + String.Join(String.Empty, Array.ConvertAll(telegram.ToArray(), b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             MainWindow.Device.WriteSinglePnu(5996, (short)telegram.Count);
             MainWindow.Device.WriteSinglePnu(5994, 1);
 
@@ -640,7 +640,7 @@ namespace DalriNor
             ushort bytecount = MainWindow.Device.ReadSinglePNU(5996)[0];
             var response_telegram = MainWindow.Device.ReadGatewayTelegram(20);
             response_telegram = response_telegram.Take(bytecount).ToArray();
-            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.Configuration);
+            Trace.Instance.AddTraceLine("GW response telegram: " + String.Join(String.Empty, Array.ConvertAll(response_telegram, b => b.ToString("X2") + " ")), TraceLevel.NORMAL);
             if (0 == bytecount)
                 myStatusChange.Text = "No meter response";
             else if (1 == bytecount && 0xe5 == response_telegram[0])
@@ -667,7 +667,7 @@ namespace DalriNor
             catch (Exception ex)
             {
                 myStatusChange.Text = "Failed";
-                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.Exception);
+                Trace.Instance.AddTraceLine("M-bus adr change exception: " + ex.Message, TraceLevel.ERROR);
             }
         }
 

@@ -19,7 +19,7 @@ namespace DalriNor
         /// </summary>
         void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            Trace.Instance.AddTraceLine("App_DispatcherUnhandledException " + e.ToString() + " msg: " + e.Exception.Message + " Sender: " + sender.ToString(), TraceLevel.TRACE_LEVEL_7);
+            Trace.Instance.AddTraceLine("App_DispatcherUnhandledException " + e.ToString() + " msg: " + e.Exception.Message + " Sender: " + sender.ToString(), TraceLevel.ERROR);
         }
     }
 }

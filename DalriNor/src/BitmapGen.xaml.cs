@@ -36,14 +36,14 @@ namespace DalriNor
 
             NavigationControl(false);
 
-            Trace.Instance.AddTraceLine("Bitmap opened, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.MIX);
+            Trace.Instance.AddTraceLine("Bitmap opened, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.DEBUG);
 
             Languages.Instance.PropertyChanged += Language_PropertyChanged;
             Language_PropertyChanged(null, null);
         }
         ~BitmapGen()
         {
-            Trace.Instance.AddTraceLine("Bitmap closed", TraceLevel.MIX);
+            Trace.Instance.AddTraceLine("Bitmap closed", TraceLevel.DEBUG);
         }
 
         private void Language_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -131,7 +131,7 @@ namespace DalriNor
             {
                 NavigationControl(true);
                 MessageBox.Show("Connection lost - update will be stopped", "Connection error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                Trace.Instance.AddTraceLine("Bitmap Connection lost - disable UI", TraceLevel.MIX);
+                Trace.Instance.AddTraceLine("Bitmap Connection lost - disable UI", TraceLevel.DEBUG);
             }
             else
             {
@@ -189,14 +189,14 @@ namespace DalriNor
                     {
                         timer.IsEnabled = true;
                         _update_err_cnt = _update_err_cnt + 1;
-                        Trace.Instance.AddTraceLine("GetBitmap failed " + _update_err_cnt, TraceLevel.MIX);
+                        Trace.Instance.AddTraceLine("GetBitmap failed " + _update_err_cnt, TraceLevel.DEBUG);
                     }
                 }
                 catch
                 {
                     NavigationControl(true);
                     MessageBox.Show("Connection lost - Update will be stopped", "Connection error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    Trace.Instance.AddTraceLine("Bitmap Catch Connection lost - disable UI", TraceLevel.MIX);
+                    Trace.Instance.AddTraceLine("Bitmap Catch Connection lost - disable UI", TraceLevel.DEBUG);
                 }
             }
         }

@@ -337,7 +337,7 @@ namespace DalriNor
                         ip = GetIP_address();
                     }
                     MainWindow.Device.CreateIpDevice(ip, port);
-                    Trace.Instance.AddTraceLine("Create IP " + ip + " Port: " + port, TraceLevel._INFO);
+                    Trace.Instance.AddTraceLine("Create IP " + ip + " Port: " + port, TraceLevel.NORMAL);
 
                     // Ethernet always uses 254. The CPU field only displays that value and cannot
                     // be edited.
@@ -368,7 +368,7 @@ namespace DalriNor
                     UpdateVisibleGraphics();
                     if(MainWindow.Device.IsConnected)
                     {
-                        Trace.Instance.AddTraceLine("Create IP Connected", TraceLevel._INFO);
+                        Trace.Instance.AddTraceLine("Create IP Connected", TraceLevel.NORMAL);
                         DynoAnimator.RunSlideFunction(this.LoadOptions, 200, 0, 500, "y", 7);
                         DynoAnimator.RunSlideFunction(this.DeviceChangeOptions, 200, 0, 500, "y", 7);
                         // The handler is attached to the newly created device object. The previous
@@ -389,7 +389,7 @@ namespace DalriNor
             {
                 String errStr = "Ethernet Error: " + ex.Message;
                 ConnectionStatus.Text = errStr;
-                Trace.Instance.AddTraceLine(errStr, TraceLevel._INFO);
+                Trace.Instance.AddTraceLine(errStr, TraceLevel.NORMAL);
                 
                 DynoAnimator.RunSlideFunction(ConnectionStatus, -50, 0, 800, "x", 7);
             }
@@ -451,7 +451,7 @@ namespace DalriNor
                     string baud = BaudCombo.SelectedValue as String;
                     MainWindow.Device.CreateSerialDevice(number, Int32.Parse(baud));
 
-                    Trace.Instance.AddTraceLine("Create Serial COM" + number + " Baud: " + baud, TraceLevel._INFO);
+                    Trace.Instance.AddTraceLine("Create Serial COM" + number + " Baud: " + baud, TraceLevel.NORMAL);
 
                     // Unlike Ethernet, serial uses the Modbus address typed in ComCPU.
                     MainWindow.Device.CPUAddress = Int32.Parse(ComCPU.Text);
@@ -473,7 +473,7 @@ namespace DalriNor
                     UpdateVisibleGraphics();
                     if (MainWindow.Device.IsConnected)
                     {
-                        Trace.Instance.AddTraceLine("Create Serial Connected", TraceLevel._INFO);
+                        Trace.Instance.AddTraceLine("Create Serial Connected", TraceLevel.NORMAL);
                         DynoAnimator.RunSlideFunction(this.LoadOptions, 200, 0, 500, "y", 7);
                         DynoAnimator.RunSlideFunction(this.DeviceChangeOptions, 200, 0, 500, "y", 7);
                         MainWindow.Device.PropertyChanged += new PropertyChangedEventHandler(ModbusDevice_PropertyChanged);
@@ -496,7 +496,7 @@ namespace DalriNor
                     errStr += "\r\n(Address 254 should not be used in serial networks)";
                 }
                 ConnectionStatus.Text = errStr;
-                Trace.Instance.AddTraceLine(errStr, TraceLevel._INFO);
+                Trace.Instance.AddTraceLine(errStr, TraceLevel.NORMAL);
 
                 DynoAnimator.RunSlideFunction(ConnectionStatus, -50, 0, 800, "x", 7);
             }
@@ -516,7 +516,7 @@ namespace DalriNor
             {
                 if( port.ToLower() == "com" + text)
                 {
-                    Trace.Instance.AddTraceLine("ProbeTestConnection Ok", TraceLevel._INFO);
+                    Trace.Instance.AddTraceLine("ProbeTestConnection Ok", TraceLevel.NORMAL);
                     return true;
                 }
             }
@@ -562,26 +562,26 @@ namespace DalriNor
                         string baud = BaudCombo.SelectedValue as String;
                         MainWindow.Device.CreateSerialDevice(number, Int32.Parse(baud));
 
-                        Trace.Instance.AddTraceLine("Create Serial COM" + number + " Baud: " + baud, TraceLevel._INFO);
+                        Trace.Instance.AddTraceLine("Create Serial COM" + number + " Baud: " + baud, TraceLevel.NORMAL);
 
                         MainWindow.Device.CPUAddress = Int32.Parse(ComCPU.Text);
                         MainWindow.Device.DiscoverDevice();
                         if (MainWindow.Device.IsConnected)
                         {
-                            Trace.Instance.AddTraceLine("Create Serial Connected", TraceLevel._INFO);
+                            Trace.Instance.AddTraceLine("Create Serial Connected", TraceLevel.NORMAL);
                         }
                     }
                     catch (Exception ex)
                     {
                         String errStr = "Open COM Port Error: " + test_comport_no.Text + " exception: " + ex.Message;
-                        Trace.Instance.AddTraceLine(errStr, TraceLevel._INFO);
+                        Trace.Instance.AddTraceLine(errStr, TraceLevel.NORMAL);
                     }
                 }));
             }
             catch (Exception ex)
             {
                 String errStr = "COM Port Error: " + ex.Message;
-                Trace.Instance.AddTraceLine(errStr, TraceLevel._INFO);
+                Trace.Instance.AddTraceLine(errStr, TraceLevel.NORMAL);
             }
         }
 
@@ -824,7 +824,7 @@ namespace DalriNor
 
         private void ConnectionLost()
         {
-            Trace.Instance.AddTraceLine("Connection, Connection lost", TraceLevel._INFO);
+            Trace.Instance.AddTraceLine("Connection, Connection lost", TraceLevel.NORMAL);
 
             ConnectionStatus.Text = "Connection lost";
             UpdateVisibleGraphics();
@@ -1174,7 +1174,7 @@ namespace DalriNor
         /// </summary>
         private void activatePortalServer(string hostname)
         {
-            Trace.Instance.AddTraceLine("Fast " + hostname + " enrollment", TraceLevel._TRACE);
+            Trace.Instance.AddTraceLine("Fast " + hostname + " enrollment", TraceLevel.DEBUG);
 
             try
             {
@@ -1252,7 +1252,7 @@ namespace DalriNor
             }
             catch (Exception Ex)
             {
-                Trace.Instance.AddTraceLine("Fast " + hostname + " enrollment exception: " + Ex.Message, TraceLevel._ERROR);
+                Trace.Instance.AddTraceLine("Fast " + hostname + " enrollment exception: " + Ex.Message, TraceLevel.ERROR);
             }
         
         }

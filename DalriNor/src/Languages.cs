@@ -199,7 +199,7 @@ namespace DalriNor
                     }
                     catch
                     {
-                        Trace.Instance.AddTraceLine(string.Format("Group {0} exception", num), TraceLevel.Error);
+                        Trace.Instance.AddTraceLine(string.Format("Group {0} exception", num), TraceLevel.ERROR);
                     }
                     n++;
                 }
@@ -262,19 +262,19 @@ namespace DalriNor
             {
                 LoadParameterDictonary(language_setting_res_key);
             }
-            catch { Trace.Instance.AddTraceLine("LoadParameterDictonary failed", TraceLevel.Fatal); }
+            catch { Trace.Instance.AddTraceLine("LoadParameterDictonary failed", TraceLevel.FATAL); }
 
             try
             {
                 LoadGroupTextDictonary(language_setting_res_key);
             }
-            catch { Trace.Instance.AddTraceLine("LoadGroupTextDictonary failed", TraceLevel.Fatal); }
+            catch { Trace.Instance.AddTraceLine("LoadGroupTextDictonary failed", TraceLevel.FATAL); }
 
             try
             {
                 LoadToolDictonary(language_setting_res_key);
             }
-            catch { Trace.Instance.AddTraceLine("LoadGroupTextDictonary failed", TraceLevel.Fatal); }
+            catch { Trace.Instance.AddTraceLine("LoadGroupTextDictonary failed", TraceLevel.FATAL); }
 
             Trace.Instance.AddTraceLine("Load language, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds);
         }

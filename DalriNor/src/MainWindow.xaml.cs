@@ -112,7 +112,7 @@ namespace DalriNor
                     if (MainWindow._imperfectModelMactch)
                     {
                         GWindow.SignalImperfectMatch.Visibility = Visibility.Visible;
-                        Trace.Instance.AddTraceLine("Imperfect Model match set", Trace.TRACE_IMPORTANT);
+                        Trace.Instance.AddTraceLine("Imperfect Model match set", TraceLevel.WARNING);
 
                     }
                     else
@@ -139,7 +139,7 @@ namespace DalriNor
                     if (MainWindow._prototype_app_or_sys)
                     {
                         GWindow.SignalPrototypeAppSys.Visibility = Visibility.Visible;
-                        Trace.Instance.AddTraceLine("Prototype App or Sys set", Trace.TRACE_IMPORTANT);
+                        Trace.Instance.AddTraceLine("Prototype App or Sys set", TraceLevel.WARNING);
 
                     }
                     else
@@ -166,7 +166,7 @@ namespace DalriNor
                     if (MainWindow._unknownModelMatch)
                     {
                         GWindow.SignalUnknownMatch.Visibility = Visibility.Visible;
-                        Trace.Instance.AddTraceLine("Unknown Model match set", Trace.TRACE_IMPORTANT);
+                        Trace.Instance.AddTraceLine("Unknown Model match set", TraceLevel.WARNING);
 
                     }
                     else
@@ -934,7 +934,7 @@ namespace DalriNor
             }
             catch (System.Exception exp)
             {
-                Trace.Instance.AddTraceLine("Help file not found, " + exp.Message, Trace.TRACE_MOST_IMPORTANT);
+                Trace.Instance.AddTraceLine("Help file not found, " + exp.Message, TraceLevel.ERROR);
             }
         }
         private void MainWindowPreviewKeyUp(object sender, KeyEventArgs e)

@@ -79,7 +79,7 @@ namespace DalriNor
             // Forward always advances by exactly one index with no bound check, so the caller
             // relies on the next button being visible only where a following page exists.
             IPage cur_page = pageList.Children[selectedElement] as IPage;
-            Trace.Instance.AddTraceLine("Nav Next, from " + selectedElement, TraceLevel.SPAM);
+            Trace.Instance.AddTraceLine("Nav Next, from " + selectedElement, TraceLevel.DEBUG_VERBOSE);
 
             selectedElement++;
             // Only the forward button sets the next page visible here; NavigateTo leaves
@@ -102,7 +102,7 @@ namespace DalriNor
         public void NavigateTo(int index)
         {
             IPage cur_page = pageList.Children[selectedElement] as IPage;
-            Trace.Instance.AddTraceLine("Nav To " + index + " , from " + cur_page, TraceLevel.SPAM);
+            Trace.Instance.AddTraceLine("Nav To " + index + " , from " + cur_page, TraceLevel.DEBUG_VERBOSE);
 
             selectedElement = index;
             IPage next_page = pageList.Children[selectedElement] as IPage;
@@ -147,7 +147,7 @@ namespace DalriNor
         private void PreBtn_Click(object sender, RoutedEventArgs e)
         {
             IPage cur_page = pageList.Children[selectedElement] as IPage;
-            Trace.Instance.AddTraceLine("Nav Back, from " + cur_page, TraceLevel.SPAM);
+            Trace.Instance.AddTraceLine("Nav Back, from " + cur_page, TraceLevel.DEBUG_VERBOSE);
 
             // The leaving page slides from 0 to 2000 and the arriving page from -2000 to 0, both
             // over 800 ms.

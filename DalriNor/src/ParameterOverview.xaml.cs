@@ -74,7 +74,7 @@ namespace DalriNor
                     EnsureUI_control();
                     connection_check_timer.Stop();
                     System.Windows.MessageBox.Show("Connection lost", "Connection error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
-                    Trace.Instance.AddTraceLine("Connection lost - disable UI", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Connection lost - disable UI", TraceLevel.WARNING);
                     myProgress.Value = 0;
                     myStatus.Text = "Connection lost";
                     cancelUpdate.Visibility = Visibility.Hidden;
@@ -188,13 +188,13 @@ namespace DalriNor
                         {
                             if (StopError)
                             {
-                                Trace.Instance.AddTraceLine("Initial read all stopped by error", TraceLevel.Warning);
+                                Trace.Instance.AddTraceLine("Initial read all stopped by error", TraceLevel.WARNING);
                                 break;
                             }
 
                             if (StopReading)
                             {
-                                Trace.Instance.AddTraceLine("Initial read all stopped by user", TraceLevel.Warning);
+                                Trace.Instance.AddTraceLine("Initial read all stopped by user", TraceLevel.WARNING);
                                 break;
                             }
                            
@@ -237,7 +237,7 @@ namespace DalriNor
                                    catch (Exception e)
                                    {
                                        string msg = e.Message;
-                                       Trace.Instance.AddTraceLine("Show Compressed catch:" + msg, TraceLevel.Error);
+                                       Trace.Instance.AddTraceLine("Show Compressed catch:" + msg, TraceLevel.ERROR);
                                        // On a read exception the rows of this batch are still
                                        // copied from their datapoints, which may hold older
                                        // values. After that, the next pass of the outer loop
@@ -623,7 +623,7 @@ namespace DalriNor
             ListStatus.Text = ListStatus.Text + " (" + _c + " parameters)";
 
             
-            Trace.Instance.AddTraceLine("Groups_SelectionChanged, showing: " + _c + " parameters, " + watch.ElapsedMilliseconds, TraceLevel.Verbose);
+            Trace.Instance.AddTraceLine("Groups_SelectionChanged, showing: " + _c + " parameters, " + watch.ElapsedMilliseconds, TraceLevel.DEBUG_VERBOSE);
 
         }
 
@@ -709,7 +709,7 @@ namespace DalriNor
             ListStatus.Text = "Showing all parameters";
             ListStatus.Text = ListStatus.Text + " (" + c + " parameters)";
 
-            Trace.Instance.AddTraceLine("lstViewAll_SelectionChanged: " + watch.ElapsedMilliseconds, TraceLevel.Verbose);
+            Trace.Instance.AddTraceLine("lstViewAll_SelectionChanged: " + watch.ElapsedMilliseconds, TraceLevel.DEBUG_VERBOSE);
 
         }
 
@@ -730,13 +730,13 @@ namespace DalriNor
             {
                 if (StopError)
                 {
-                    Trace.Instance.AddTraceLine("Read all stopped by error", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Read all stopped by error", TraceLevel.WARNING);
                     break;
                 }
 
                 if (StopReading)
                 {
-                    Trace.Instance.AddTraceLine("Read all stopped by user", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Read all stopped by user", TraceLevel.WARNING);
                     break;
                 }
                               
@@ -772,7 +772,7 @@ namespace DalriNor
                         catch (Exception e)
                         {
                             string msg = e.Message;
-                            Trace.Instance.AddTraceLine("_readAllParameters Compressed catch:" + msg, TraceLevel.Error);
+                            Trace.Instance.AddTraceLine("_readAllParameters Compressed catch:" + msg, TraceLevel.ERROR);
                             StopError = true;
                         }
                         foreach (var item in pr_list)
@@ -798,12 +798,12 @@ namespace DalriNor
             Stopwatch watch = Stopwatch.StartNew();
             if (!ecl_actions_active)
                 return;
-            Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ")", TraceLevel.Verbose);
+            Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ")", TraceLevel.DEBUG_VERBOSE);
 
             if (readAll)
             {
                 _readAllParameters();
-                Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ") done elapsed: " + watch.ElapsedMilliseconds, TraceLevel.Verbose);
+                Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ") done elapsed: " + watch.ElapsedMilliseconds, TraceLevel.DEBUG_VERBOSE);
 
                 return;
             }
@@ -824,13 +824,13 @@ namespace DalriNor
                 {
                     if (StopError)
                     {
-                        Trace.Instance.AddTraceLine("Read selected stopped by error", TraceLevel.Warning);
+                        Trace.Instance.AddTraceLine("Read selected stopped by error", TraceLevel.WARNING);
                         break;
                     }
 
                     if (StopReading)
                     {
-                        Trace.Instance.AddTraceLine("Read selected stopped by user", TraceLevel.Warning);
+                        Trace.Instance.AddTraceLine("Read selected stopped by user", TraceLevel.WARNING);
                         break;
                     }
 
@@ -870,7 +870,7 @@ namespace DalriNor
                             catch (Exception e)
                             {
                                 string msg = e.Message;
-                                Trace.Instance.AddTraceLine("Selected Compressed catch:" + msg, TraceLevel.Error);
+                                Trace.Instance.AddTraceLine("Selected Compressed catch:" + msg, TraceLevel.ERROR);
                                 StopError = true;
                             }
                             foreach (var item in pr_list)
@@ -888,11 +888,11 @@ namespace DalriNor
             catch (Exception e)
             {
                 string msg =e.Message;
-                Trace.Instance.AddTraceLine("ReadSelectedParameters catch:" + msg, TraceLevel.Error);
+                Trace.Instance.AddTraceLine("ReadSelectedParameters catch:" + msg, TraceLevel.ERROR);
             }
 
             StopReading = false;
-            Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ") done elapsed: " + watch.ElapsedMilliseconds, TraceLevel.Verbose);
+            Trace.Instance.AddTraceLine("ReadSelectedParameters(" + readAll + ") done elapsed: " + watch.ElapsedMilliseconds, TraceLevel.DEBUG_VERBOSE);
 
             if (validate_mbus)
                 UpdateMbusModel(true);
@@ -974,12 +974,12 @@ namespace DalriNor
             }
 
             bool ecl_time_written = false;
-            Trace.Instance.AddTraceLine("WriteSelectedParameters (" + Parameters.Items.Count + ")", TraceLevel.Warning);
+            Trace.Instance.AddTraceLine("WriteSelectedParameters (" + Parameters.Items.Count + ")", TraceLevel.WARNING);
             for (int idx = 0; idx < Parameters.Items.Count; idx++)
             {
                 if (StopError)
                 {
-                    Trace.Instance.AddTraceLine("Write selected stopped by error", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Write selected stopped by error", TraceLevel.WARNING);
                     break;
                 }
                 ECL.Communication.ModbusCom.ECL_configuration.ParamRow prow = Parameters.Items[idx] as ECL.Communication.ModbusCom.ECL_configuration.ParamRow;
@@ -1008,7 +1008,7 @@ namespace DalriNor
                         {
                             err_list += "Write of time & date error! (must be set manually)\r\n";
                             string msg = e.Message;
-                            Trace.Instance.AddTraceLine("WriteTime catch:" + msg, TraceLevel.Error);
+                            Trace.Instance.AddTraceLine("WriteTime catch:" + msg, TraceLevel.ERROR);
                         }
                     }
 
@@ -1057,7 +1057,7 @@ namespace DalriNor
                     catch (Exception e)
                     {
                         string msg = e.Message;
-                        Trace.Instance.AddTraceLine("WriteSelectedParameters " + msg, TraceLevel.Info);
+                        Trace.Instance.AddTraceLine("WriteSelectedParameters " + msg, TraceLevel.NORMAL);
                     }
                 }
             }
@@ -1066,7 +1066,7 @@ namespace DalriNor
             if (err_list != "")
             {
                 System.Windows.MessageBox.Show(err_list, "Write errors");
-                Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.Info);
+                Trace.Instance.AddTraceLine("Write errors " + err_list, TraceLevel.NORMAL);
             }
 
             ReadStatusBlock.Visibility = Visibility.Hidden;
@@ -1092,13 +1092,13 @@ namespace DalriNor
                     int ecl_year = MainWindow.Device.ReadSinglePNU(64049)[0];
 
                     ECL_DateTime = new DateTime(ecl_year, ecl_mon, ecl_day, ecl_hour, ecl_minute, 0);
-                    Trace.Instance.AddTraceLine("ECL time " + ECL_DateTime.ToString(), TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time " + ECL_DateTime.ToString(), TraceLevel.WARNING);
 
 
                 }
                 catch (System.Exception e)
                 {
-                    Trace.Instance.AddTraceLine("Error ECL time read " + e.Message, TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Error ECL time read " + e.Message, TraceLevel.WARNING);
                     return;
                 }
                 DateTime current_DateTime = DateTime.Now;
@@ -1118,12 +1118,12 @@ namespace DalriNor
                     MainWindow.Device.WriteSinglePnu(64049, (short)current_DateTime.Year);
                     MainWindow.Device.WriteSinglePnu(64048, (short)current_DateTime.Month);
                     MainWindow.Device.WriteSinglePnu(64047, (short)current_DateTime.Day);
-                    Trace.Instance.AddTraceLine("ECL time sync done, new ECL time " + current_DateTime.ToString(), TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time sync done, new ECL time " + current_DateTime.ToString(), TraceLevel.WARNING);
 
                 }
                 else
                 {
-                    Trace.Instance.AddTraceLine("ECL time sync skipped, only " + diff_DateTime.TotalSeconds + " seconds diff", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("ECL time sync skipped, only " + diff_DateTime.TotalSeconds + " seconds diff", TraceLevel.WARNING);
                 }
             }
         }
@@ -1225,10 +1225,10 @@ namespace DalriNor
             if (heatcurve_ignored.Count > 0)
                 foreach (var item in heatcurve_ignored)
                 {
-                    Trace.Instance.AddTraceLine("Write " + item.PNU + " skipped", TraceLevel.Warning);
+                    Trace.Instance.AddTraceLine("Write " + item.PNU + " skipped", TraceLevel.WARNING);
 
                 }
-            Trace.Instance.AddTraceLine("WriteAllParameters " + write_param_list.Count, TraceLevel.Warning);
+            Trace.Instance.AddTraceLine("WriteAllParameters " + write_param_list.Count, TraceLevel.WARNING);
 
             // Sorting by numeric PNU puts each 10700–10839 cluster in ascending order, so the
             // reorder loop below only has to pull the cluster base (index 0) forward to the
@@ -1278,13 +1278,13 @@ namespace DalriNor
                 {
                     if (StopError)
                     {
-                        Trace.Instance.AddTraceLine("WriteAllParameters stopped by error", TraceLevel.Warning);
+                        Trace.Instance.AddTraceLine("WriteAllParameters stopped by error", TraceLevel.WARNING);
                         break;
                     }
 
                     if (StopReading)
                     {
-                        Trace.Instance.AddTraceLine("WriteAllParameters stopped by user", TraceLevel.Warning);
+                        Trace.Instance.AddTraceLine("WriteAllParameters stopped by user", TraceLevel.WARNING);
                         break;
                     }
                     Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, new Action(() =>
@@ -1312,7 +1312,7 @@ namespace DalriNor
                                      string err_line = prow.PNU + " " + prow.Param_Text + " value: " + v + " write failed\r\n";
                                      string err_line_log = prow.PNU + " " + prow.Param_Text + " value: " + v + " write failed\t"+e.Message+"\r\n";
                                      err_list += err_line;
-                                     Trace.Instance.AddTraceLine("Write catch:" + err_line_log, TraceLevel.Error);
+                                     Trace.Instance.AddTraceLine("Write catch:" + err_line_log, TraceLevel.ERROR);
                                  }
                                  else
                                  {
@@ -1328,7 +1328,7 @@ namespace DalriNor
                 catch (Exception e)
                 {
                     string msg = e.Message;
-                    Trace.Instance.AddTraceLine("WriteAll catch:" + msg, TraceLevel.Error);
+                    Trace.Instance.AddTraceLine("WriteAll catch:" + msg, TraceLevel.ERROR);
                 }
             }
             // The clock is synced only when the full write finished without a link error or a user
@@ -1346,20 +1346,20 @@ namespace DalriNor
                 {
                     err_list += "Write of time & date error! (must be set manually)\r\n";
                     string msg = e.Message;
-                    Trace.Instance.AddTraceLine("WriteTime catch:" + msg, TraceLevel.Error);
+                    Trace.Instance.AddTraceLine("WriteTime catch:" + msg, TraceLevel.ERROR);
                 }
             }
 
             if (err_list != "")
             {
                 System.Windows.MessageBox.Show(err_list, "Write errors");
-                Trace.Instance.AddTraceLine("WriteAllParameters failed", TraceLevel.Error);
+                Trace.Instance.AddTraceLine("WriteAllParameters failed", TraceLevel.ERROR);
 
 
             }
             else
             {
-                Trace.Instance.AddTraceLine("WriteAllParameters success", TraceLevel.Warning);
+                Trace.Instance.AddTraceLine("WriteAllParameters success", TraceLevel.WARNING);
 
             }
 
@@ -1489,7 +1489,7 @@ namespace DalriNor
                 //check for lock has the smallest priority
                 Dispatcher.Invoke(DispatcherPriority.SystemIdle, (Action)(() =>
                     {
-                        Trace.Instance.AddTraceLine("EndUserLockChanged - dispatch", TraceLevel.Info);
+                        Trace.Instance.AddTraceLine("EndUserLockChanged - dispatch", TraceLevel.NORMAL);
                         EnsureUI_control();
                     }));
             }
@@ -1611,7 +1611,7 @@ namespace DalriNor
                 }
 
                 String msg = "Ofd, Full path: " + dlg.FileName + " res: " + path;
-                Trace.Instance.AddTraceLine(msg, TraceLevel.Info);
+                Trace.Instance.AddTraceLine(msg, TraceLevel.NORMAL);
                 IconUrlPath.Text = path;
                 // The binding is pushed explicitly, so the bound IconUrl changes without waiting
                 // for the TextBox to lose focus.

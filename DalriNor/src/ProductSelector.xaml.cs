@@ -277,7 +277,7 @@ namespace DalriNor
             {
                 products_list.Clear();
                 products_list = tmp_product_list;
-                Trace.Instance.AddTraceLine("ProductListView.Width " + ProductListView.Width + " " + ProductListView.RenderSize, TraceLevel.Monitoring);
+                Trace.Instance.AddTraceLine("ProductListView.Width " + ProductListView.Width + " " + ProductListView.RenderSize, TraceLevel.NORMAL);
             }
 
         }
@@ -397,7 +397,7 @@ namespace DalriNor
         {
             if (System.Windows.Visibility.Hidden == Visibility)
                 return;
-            Trace.Instance.AddTraceLine("Production Key " + e.Key + " " + System.Windows.Forms.Control.ModifierKeys, TraceLevel.Monitoring);
+            Trace.Instance.AddTraceLine("Production Key " + e.Key + " " + System.Windows.Forms.Control.ModifierKeys, TraceLevel.NORMAL);
             if (e.Key == System.Windows.Input.Key.Back)
             {
                 navigateFolderUp();

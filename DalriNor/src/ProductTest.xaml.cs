@@ -103,7 +103,7 @@ namespace DalriNor
                     return;
                 }
             }
-            Trace.Instance.AddTraceLine("Production setup " + MainWindow.ProductfilePath + " written: " + written + " refused: " + string.Join(", ", refused), TraceLevel.Monitoring);
+            Trace.Instance.AddTraceLine("Production setup " + MainWindow.ProductfilePath + " written: " + written + " refused: " + string.Join(", ", refused), TraceLevel.NORMAL);
             TestStatus.Text = ProductName.Text + ": " + written + " values written" +
                 (refused.Count > 0 ? "\r\nRefused by the controller: " + string.Join(", ", refused) : "");
         }

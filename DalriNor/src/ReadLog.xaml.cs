@@ -694,7 +694,7 @@ namespace DalriNor
                 }
                 catch (Exception)
                 {
-                    Trace.Instance.AddTraceLine("PNU not found in application: " + i, Trace.LOG_SEVERITY_FATAL);
+                    Trace.Instance.AddTraceLine("PNU not found in application: " + i, TraceLevel.FATAL);
 
                     // This fallback runs only when the application file was read and an
                     // application label was found. Otherwise the PNU is listed under its bare
@@ -740,11 +740,11 @@ namespace DalriNor
                                     divideBy.Add(1.0);
                                 }
                             }
-                            Trace.Instance.AddTraceLine(" temp_pnuName: " + temp_pnuName, Trace.LOG_SEVERITY_FATAL);
+                            Trace.Instance.AddTraceLine(" temp_pnuName: " + temp_pnuName, TraceLevel.FATAL);
                         }
                         catch (Exception)
                         {
-                            Trace.Instance.AddTraceLine("PNU not found in temporary application either: " + i, Trace.LOG_SEVERITY_FATAL);
+                            Trace.Instance.AddTraceLine("PNU not found in temporary application either: " + i, TraceLevel.FATAL);
 
                             // When the PNU is in neither model, it is still listed under its bare
                             // number and left unscaled, so the line is plotted without a name or
@@ -818,7 +818,7 @@ namespace DalriNor
                 }
                 catch (Exception ex)
                 {
-                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, Trace.LOG_SEVERITY_DEBUG);
+                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, TraceLevel.DEBUG);
                 }
             }
 
@@ -896,17 +896,17 @@ namespace DalriNor
         #region IPage Members
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            Trace.Instance.AddTraceLine("UserControl_Loaded ", Trace.LOG_SEVERITY_DEBUG);
+            Trace.Instance.AddTraceLine("UserControl_Loaded ", TraceLevel.DEBUG);
         }
 
         public void UserControl_PreviewKeyUp(object sender, KeyEventArgs e)
         {
-            Trace.Instance.AddTraceLine("UserControl_PreviewKeyUp ", Trace.LOG_SEVERITY_DEBUG);
+            Trace.Instance.AddTraceLine("UserControl_PreviewKeyUp ", TraceLevel.DEBUG);
         }
 
         public void Show()
         {
-            Trace.Instance.AddTraceLine("ReadLog Show() ", Trace.LOG_SEVERITY_DEBUG);
+            Trace.Instance.AddTraceLine("ReadLog Show() ", TraceLevel.DEBUG);
             cancelUpdate.Visibility = Visibility.Visible;
             myProgress.Visibility = Visibility.Visible;
 
@@ -949,7 +949,7 @@ namespace DalriNor
             }
             catch (Exception expt)
             {
-                Trace.Instance.AddTraceLine("ExtendedLogCombo exception: " + expt, Trace.LOG_SEVERITY_DEBUG);
+                Trace.Instance.AddTraceLine("ExtendedLogCombo exception: " + expt, TraceLevel.DEBUG);
             }
 
             EnsureUI_control();
@@ -1160,7 +1160,7 @@ namespace DalriNor
                     // read.
                     if (StopError)
                     {
-                        Trace.Instance.AddTraceLine("ReadLog stopped by error", Trace.LOG_SEVERITY_DEBUG);
+                        Trace.Instance.AddTraceLine("ReadLog stopped by error", TraceLevel.DEBUG);
                         break;
                     }
 
@@ -1190,7 +1190,7 @@ namespace DalriNor
                         // far is then converted and saved.
                         if ((StopReading == true) || MainWindow.Device.Read_ECL_Datalog_Async(myLog) == false)
                         {
-                            Trace.Instance.AddTraceLine("Readlog stopped by user", Trace.LOG_SEVERITY_DEBUG);
+                            Trace.Instance.AddTraceLine("Readlog stopped by user", TraceLevel.DEBUG);
                             stop_reading = true;
                             return;
                         }
@@ -1215,7 +1215,7 @@ namespace DalriNor
                     myLog.SaveLogToFile();
                 }));
 
-                Trace.Instance.AddTraceLine("Log file " + myLog.FileName + " created", Trace.LOG_SEVERITY_DEBUG);
+                Trace.Instance.AddTraceLine("Log file " + myLog.FileName + " created", TraceLevel.DEBUG);
 
                 // Only the ECL entries are replaced. Estrich entries already in the global
                 // container stay, so the combo below can list both kinds.
@@ -1301,7 +1301,7 @@ namespace DalriNor
             }
             catch (Exception ex)
             {
-                Trace.Instance.AddTraceLine("Log read failed: " + ex.Message, Trace.LOG_SEVERITY_ERROR);
+                Trace.Instance.AddTraceLine("Log read failed: " + ex.Message, TraceLevel.ERROR);
                 MessageBox.Show("Log file error", "Log", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
 
@@ -1340,7 +1340,7 @@ namespace DalriNor
                 {
                     if (StopError)
                     {
-                        Trace.Instance.AddTraceLine("ReadEstrichLog stopped by error", Trace.LOG_SEVERITY_DEBUG);
+                        Trace.Instance.AddTraceLine("ReadEstrichLog stopped by error", TraceLevel.DEBUG);
                         break;
                     }
 
@@ -1362,7 +1362,7 @@ namespace DalriNor
 
                         if ((StopReading == true) || MainWindow.Device.Read_ECL_Estrichlog_Async(extendedLog, estrichLogSettingsPNU) == false)
                         {
-                            Trace.Instance.AddTraceLine("ReadEstrichlog stopped by user", Trace.LOG_SEVERITY_DEBUG);
+                            Trace.Instance.AddTraceLine("ReadEstrichlog stopped by user", TraceLevel.DEBUG);
                             stop_reading = true;
                             return;
                         }
@@ -1394,9 +1394,9 @@ namespace DalriNor
                     MainWindow.globalLogContainer.AddLogContainer(extendedLog.GetLogInContainer(i));
                 }
 
-                Trace.Instance.AddTraceLine("Estrich log file " + extendedLog.FileName + " created", Trace.LOG_SEVERITY_DEBUG);
-                Trace.Instance.AddTraceLine("Estrich log file contains " + MainWindow.globalLogContainer.Size() + " log containers", Trace.LOG_SEVERITY_DEBUG);
-                Trace.Instance.AddTraceLine("Estrich log type " + extendedLog.GetType(), Trace.LOG_SEVERITY_DEBUG);
+                Trace.Instance.AddTraceLine("Estrich log file " + extendedLog.FileName + " created", TraceLevel.DEBUG);
+                Trace.Instance.AddTraceLine("Estrich log file contains " + MainWindow.globalLogContainer.Size() + " log containers", TraceLevel.DEBUG);
+                Trace.Instance.AddTraceLine("Estrich log type " + extendedLog.GetType(), TraceLevel.DEBUG);
 
                 extendedLogCount = MainWindow.globalLogContainer.Size();
 
@@ -1466,7 +1466,7 @@ namespace DalriNor
             }
             catch (Exception ex)
             {
-                Trace.Instance.AddTraceLine("Estrich log read failed: " + ex.Message, Trace.LOG_SEVERITY_ERROR);
+                Trace.Instance.AddTraceLine("Estrich log read failed: " + ex.Message, TraceLevel.ERROR);
                 MessageBox.Show("Estrich log file error", "Log", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
 

@@ -42,7 +42,7 @@ namespace DalriNor
                 SystemFiles.Add(System.IO.Path.GetFileNameWithoutExtension(path));
             }
             systemListbox.ItemsSource = SystemFiles;
-            Trace.Instance.AddTraceLine("SelectReport, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.TRACE_BASE_VAL);
+            Trace.Instance.AddTraceLine("SelectReport, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.NORMAL);
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace DalriNor
             }
 
 
-            Trace.Instance.AddTraceLine("LoadFiles " + fileListbox.SelectedValue.ToString() + " " + systemListbox.SelectedValue.ToString(), TraceLevel.TRACE_LEVEL_4);
+            Trace.Instance.AddTraceLine("LoadFiles " + fileListbox.SelectedValue.ToString() + " " + systemListbox.SelectedValue.ToString(), TraceLevel.NORMAL);
 
             //
             // There can be multiple Groups which have the same GroupNo (and Name)
@@ -439,7 +439,7 @@ namespace DalriNor
                             // ECL210 and ECL296 lose PNUs 4102 to 4111 and 4122 to 4131.
                             if ((4102 <= pnu && pnu <= 4111) || (4122 <= pnu && pnu <= 4131))
                             {
-                                Trace.Instance.AddTraceLine("Removed parameter: " + par.PNU, TraceLevel.TRACE_LEVEL_4);
+                                Trace.Instance.AddTraceLine("Removed parameter: " + par.PNU, TraceLevel.NORMAL);
                                 MainWindow.ECLDataModel.Param.RemoveParamRow(par);
                             }
                         }
@@ -448,7 +448,7 @@ namespace DalriNor
                 catch (Exception ex)
                 {
                     string msg = ex.Message;
-                    Trace.Instance.AddTraceLine("Caught exception when trying to remove ECL 310 parameters if ECL is an ECL 210/296: " + msg, TraceLevel.TRACE_LEVEL_4);
+                    Trace.Instance.AddTraceLine("Caught exception when trying to remove ECL 310 parameters if ECL is an ECL 210/296: " + msg, TraceLevel.NORMAL);
                 }
             }
 
@@ -462,7 +462,7 @@ namespace DalriNor
                     int num = group.GetParamRows().Count();
                     if (num == 0)// PNU list empty
                     {
-                        Trace.Instance.AddTraceLine("Removed empty group: " + group.Name, TraceLevel.TRACE_LEVEL_4);
+                        Trace.Instance.AddTraceLine("Removed empty group: " + group.Name, TraceLevel.NORMAL);
                         MainWindow.ECLDataModel.Group.RemoveGroupRow(group);
                     }
                 }
@@ -470,7 +470,7 @@ namespace DalriNor
             catch (Exception ex)
             {
                 string msg = ex.Message;
-                Trace.Instance.AddTraceLine("Caught exception when trying to remove empty groups without parameters: " + msg, TraceLevel.TRACE_LEVEL_4);
+                Trace.Instance.AddTraceLine("Caught exception when trying to remove empty groups without parameters: " + msg, TraceLevel.NORMAL);
             }           
             
 
@@ -490,7 +490,7 @@ namespace DalriNor
                             // with it.
                             if(pnu >= 4211 && pnu <= 4216)
                             {
-                                Trace.Instance.AddTraceLine("Removed group with only 1 entry: " + group.Name, TraceLevel.TRACE_LEVEL_4);
+                                Trace.Instance.AddTraceLine("Removed group with only 1 entry: " + group.Name, TraceLevel.NORMAL);
                                 MainWindow.ECLDataModel.Group.RemoveGroupRow(group);
                             }
                         }                        
@@ -500,7 +500,7 @@ namespace DalriNor
             catch (Exception ex)
             {
                 string msg = ex.Message;
-                Trace.Instance.AddTraceLine("Caught exception when trying to remove empty groups without parameters: " + msg, TraceLevel.TRACE_LEVEL_4);
+                Trace.Instance.AddTraceLine("Caught exception when trying to remove empty groups without parameters: " + msg, TraceLevel.NORMAL);
             }
 
 
@@ -571,12 +571,12 @@ namespace DalriNor
             // Both flags are reset on each selection change and set again only by checkModelMatch.
             if (found_app > 0 && found_sys > 0)
             {
-                Trace.Instance.AddTraceLine("MatchPerfect", TraceLevel.TRACE_LEVEL_4);
+                Trace.Instance.AddTraceLine("MatchPerfect", TraceLevel.NORMAL);
                 return true;
             }
             else
             {
-                Trace.Instance.AddTraceLine("Imperfect Match!", TraceLevel.TRACE_LEVEL_4);
+                Trace.Instance.AddTraceLine("Imperfect Match!", TraceLevel.NORMAL);
                 return false;
             }
         }

@@ -111,7 +111,7 @@ namespace DalriNor
                 // dispatcher.
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.SystemIdle, (Action)(() =>
                 {
-                    Trace.Instance.AddTraceLine("EndUserLockChanged - dispatch", TraceLevel.TRACE_BASE_VAL);
+                    Trace.Instance.AddTraceLine("EndUserLockChanged - dispatch", TraceLevel.NORMAL);
                     EnsureUI_control();
                 })
                     );

@@ -35,30 +35,11 @@ public enum TraceLevel
     /// <summary>
     /// 全てのログを出力
     /// </summary>
-    ALL = 0,
-
-    // Other names the callers use for the levels above.
-    Fatal = FATAL,
-    Error = ERROR, _ERROR = ERROR, Exception = ERROR, TRACE_LEVEL_7 = ERROR,
-    Warning = WARNING,
-    Info = NORMAL, _INFO = NORMAL, Configuration = NORMAL, Monitoring = NORMAL, TRACE_BASE_VAL = NORMAL, TRACE_LEVEL_4 = NORMAL,
-    MIX = DEBUG, _TRACE = DEBUG,
-    Verbose = DEBUG_VERBOSE, SPAM = DEBUG_VERBOSE
+    ALL = 0
 }
 
 public class Trace
 {
-    /// <summary>
-    /// Serves Trace.TraceLevel.info, error and silent.
-    /// </summary>
-    public static class TraceLevel
-    {
-        public const global::TraceLevel info = global::TraceLevel.NORMAL, error = global::TraceLevel.ERROR, silent = global::TraceLevel.DEBUG_VERBOSE;
-    }
-
-    public const global::TraceLevel TRACE_IMPORTANT = global::TraceLevel.WARNING, TRACE_MOST_IMPORTANT = global::TraceLevel.ERROR,
-        LOG_SEVERITY_FATAL = global::TraceLevel.FATAL, LOG_SEVERITY_ERROR = global::TraceLevel.ERROR, LOG_SEVERITY_DEBUG = global::TraceLevel.DEBUG;
-
     /// <summary>
     /// Singletonを実現するための変数
     /// </summary>
@@ -141,7 +122,7 @@ public class Trace
     /// </summary>
     /// <param name="msg">メッセージ文字列</param>
     /// <param name="_trace_level">レベル</param>
-    public void AddTrace(string msg, global::TraceLevel _trace_level)
+    public void AddTrace(string msg, TraceLevel _trace_level)
     {
         AddTrace(msg, (int)_trace_level);
     }
@@ -170,14 +151,14 @@ public class Trace
     /// </summary>
     /// <param name="msg">メッセージ文字列</param>
     /// <param name="_trace_level">レベル</param>
-    public void AddTraceLine(string msg, global::TraceLevel _trace_level)
+    public void AddTraceLine(string msg, TraceLevel _trace_level)
     {
         AddTraceLine(msg, (int)_trace_level);
     }
 
     public void AddTraceLine(string msg)
     {
-        AddTraceLine(msg, global::TraceLevel.NORMAL);
+        AddTraceLine(msg, TraceLevel.NORMAL);
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ namespace DranoLix.ModbusCom
                 ushort[] err_list = new ushort[7];
                 Byte slaveId = Convert.ToByte(CPUAddress);
                 ushort[] read_answer = Master.ECL_CompressedRead_Registers(slaveId, read_list, ref err_list);
-                Trace.Instance.AddTraceLine("DiscoverDevice CR test done: " + read_answer[0].ToString() + " " + read_answer[1].ToString() + " " + read_answer[2].ToString() + " " + read_answer[3].ToString() + " " + read_answer[4].ToString(), Trace.TraceLevel.info);
+                Trace.Instance.AddTraceLine("DiscoverDevice CR test done: " + read_answer[0].ToString() + " " + read_answer[1].ToString() + " " + read_answer[2].ToString() + " " + read_answer[3].ToString() + " " + read_answer[4].ToString(), TraceLevel.NORMAL);
 
                 if ((err_list[1] == 0) && (err_list[2] == 0))
                 {
@@ -102,7 +102,7 @@ namespace DranoLix.ModbusCom
             }
             catch (Exception e)
             {
-                Trace.Instance.AddTraceLine("DiscoverDevice CR test err: " + e.Message + " " + DeviceAppInfo, Trace.TraceLevel.info);
+                Trace.Instance.AddTraceLine("DiscoverDevice CR test err: " + e.Message + " " + DeviceAppInfo, TraceLevel.NORMAL);
             }
 
 
@@ -173,7 +173,7 @@ namespace DranoLix.ModbusCom
             // Only the high byte of the version is shown: 'A', 12, 3 and 0x0205 give "A12_3 V02".
             DeviceAppInfo = AppCharacter.ToString() + AppTypeNum.ToString() + "_" + AppSubTypeNum.ToString() + " V" + String.Format("{0:00}", (AppVersionNum >> 8));
             
-            Trace.Instance.AddTraceLine("Device discovered " + DeviceInfo + " " + DeviceAppInfo, Trace.TraceLevel.info);
+            Trace.Instance.AddTraceLine("Device discovered " + DeviceInfo + " " + DeviceAppInfo, TraceLevel.NORMAL);
         }
 
         public ModbusDevice()
@@ -210,7 +210,7 @@ namespace DranoLix.ModbusCom
                         client.Close();
                     }
                     client = null;
-                    Trace.Instance.AddTraceLine("IP Connection closed", Trace.TraceLevel.info);
+                    Trace.Instance.AddTraceLine("IP Connection closed", TraceLevel.NORMAL);
                 }
                 if (ComType == ModbusDeviceType.SerialDevice)
                 {
@@ -219,7 +219,7 @@ namespace DranoLix.ModbusCom
                         ComConnection.Close();
                     }
                     ComConnection = null;
-                    Trace.Instance.AddTraceLine("Serial Connection closed", Trace.TraceLevel.info);
+                    Trace.Instance.AddTraceLine("Serial Connection closed", TraceLevel.NORMAL);
                 }
 
                 Master.Dispose();
@@ -228,7 +228,7 @@ namespace DranoLix.ModbusCom
 
         public void CreateIpDevice(string ipAddress, int port)
         {
-            Trace.Instance.AddTraceLine("Create IP device " + ipAddress + " " + port, Trace.TraceLevel.info);
+            Trace.Instance.AddTraceLine("Create IP device " + ipAddress + " " + port, TraceLevel.NORMAL);
             _Connection_lost_close = false;
 
             ComType = ModbusDeviceType.IPDevice;
@@ -249,7 +249,7 @@ namespace DranoLix.ModbusCom
             }
             catch (Exception e)
             {
-                Trace.Instance.AddTraceLine("CreateIpDevice exception: " + e.Message, Trace.TraceLevel.error);
+                Trace.Instance.AddTraceLine("CreateIpDevice exception: " + e.Message, TraceLevel.ERROR);
                 throw e;
             }
         }
@@ -258,7 +258,7 @@ namespace DranoLix.ModbusCom
 
         public void CreateSerialDevice(int comport, int baudrate)
         {
-            Trace.Instance.AddTraceLine("Create Serial device " + comport + " " + baudrate, Trace.TraceLevel.info);
+            Trace.Instance.AddTraceLine("Create Serial device " + comport + " " + baudrate, TraceLevel.NORMAL);
             _Connection_lost_close = false;
 
             Comport = comport;
@@ -341,7 +341,7 @@ namespace DranoLix.ModbusCom
                             NotifyPropertyChanged("EndUserLockChanged");
                         }
 
-                        Trace.Instance.AddTraceLine("Keep alive ok " + e.SignalTime.ToString(), Trace.TraceLevel.silent);
+                        Trace.Instance.AddTraceLine("Keep alive ok " + e.SignalTime.ToString(), TraceLevel.DEBUG_VERBOSE);
                     }
                     catch (Exception E)
                     {
@@ -381,7 +381,7 @@ namespace DranoLix.ModbusCom
                         _error_exchanges++;
 
                         string facility_message = E.Message;
-                        Trace.Instance.AddTraceLine("Keep alive " + facility_message, Trace.TraceLevel.error);
+                        Trace.Instance.AddTraceLine("Keep alive " + facility_message, TraceLevel.ERROR);
                         // A timeout or NotImplementedException adds 11 here (10 plus the general
                         // 1), so a single one marks the link lost. Other errors add 1 and need six
                         // in total. The count is only reset in DiscoverDevice, and failed reads
@@ -410,7 +410,7 @@ namespace DranoLix.ModbusCom
         private void NoteErrorExchange()
         {
             _error_exchanges++;
-            Trace.Instance.AddTraceLine("Error exchanges count " + _error_exchanges, Trace.TraceLevel.silent);
+            Trace.Instance.AddTraceLine("Error exchanges count " + _error_exchanges, TraceLevel.DEBUG_VERBOSE);
         }
 
         private int GeneralModbusDeviceExceptionHandler(Exception e)
@@ -443,11 +443,11 @@ namespace DranoLix.ModbusCom
                 Exception ie = e.InnerException;
                 if (ie != null)
                 {
-                    Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException innner e " + ie.Message, Trace.TraceLevel.error);
+                    Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException innner e " + ie.Message, TraceLevel.ERROR);
 
                 }
                 string emsg2 = e.Message;
-                Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException stactrace " + e.StackTrace, Trace.TraceLevel.error);
+                Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException stactrace " + e.StackTrace, TraceLevel.ERROR);
                 // Listeners are told to re-check IsConnected, but the lost flag itself is not
                 // changed here.
                 NotifyPropertyChanged("IsConnected");
@@ -516,13 +516,13 @@ namespace DranoLix.ModbusCom
                     {
                         CreateIpDevice(IPAdress, Port);
                     }
-                    Trace.Instance.AddTraceLine("EnsureConnection reestablished the connection", Trace.TraceLevel.info);
+                    Trace.Instance.AddTraceLine("EnsureConnection reestablished the connection", TraceLevel.NORMAL);
                     return true;
                 }
             }
             catch
             {
-                Trace.Instance.AddTraceLine("EnsureConnection catch", Trace.TraceLevel.error);
+                Trace.Instance.AddTraceLine("EnsureConnection catch", TraceLevel.ERROR);
                 return false;
             }
         }
@@ -609,14 +609,14 @@ namespace DranoLix.ModbusCom
                 }
 
                 NoteOkExchange();
-                Trace.Instance.AddTraceLine("Write: " + dp.Address + " value: " + realValue + " (" + uiv + ") ok", Trace.TraceLevel.info);
+                Trace.Instance.AddTraceLine("Write: " + dp.Address + " value: " + realValue + " (" + uiv + ") ok", TraceLevel.NORMAL);
 
                 return newValue;
             }
             catch (Exception e)
             {
                 NoteErrorExchange();
-                Trace.Instance.AddTraceLine("Write: " + dp.Address + " value: " + realValue + " err", Trace.TraceLevel.info);
+                Trace.Instance.AddTraceLine("Write: " + dp.Address + " value: " + realValue + " err", TraceLevel.NORMAL);
                 string emsg = e.Message;
                 throw e;
             }
@@ -755,10 +755,10 @@ namespace DranoLix.ModbusCom
                     Exception ie = e.InnerException;
                     if (ie != null)
                     {
-                        Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException innner e " + ie.Message, Trace.TraceLevel.error);
+                        Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException innner e " + ie.Message, TraceLevel.ERROR);
                     }
                     string emsg2 = e.Message;
-                    Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException stactrace " + e.StackTrace, Trace.TraceLevel.error);
+                    Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException stactrace " + e.StackTrace, TraceLevel.ERROR);
                 }
                 if (e.Message.Contains("Checksums failed to match"))
                 {
@@ -795,7 +795,7 @@ namespace DranoLix.ModbusCom
                         }
                         catch (Exception e)
                         {
-                            Trace.Instance.AddTraceLine("ReadHoldingRegisters catch InvalidOperationException stacktrace " + e.StackTrace, Trace.TraceLevel.error);
+                            Trace.Instance.AddTraceLine("ReadHoldingRegisters catch InvalidOperationException stacktrace " + e.StackTrace, TraceLevel.ERROR);
                         }
                     }
                     if ((datapoint.Address >= 10219) && (datapoint.Address <= 10224))
@@ -816,7 +816,7 @@ namespace DranoLix.ModbusCom
                         }
                         catch (Exception e)
                         {
-                            Trace.Instance.AddTraceLine("ReadHoldingRegisters catch InvalidOperationException stacktrace " + e.StackTrace, Trace.TraceLevel.error);
+                            Trace.Instance.AddTraceLine("ReadHoldingRegisters catch InvalidOperationException stacktrace " + e.StackTrace, TraceLevel.ERROR);
                         }
                     }
 
@@ -853,7 +853,7 @@ namespace DranoLix.ModbusCom
             }
             catch
             {
-                Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch", Trace.TraceLevel.error);
+                Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch", TraceLevel.ERROR);
                 throw;
             }
         }
@@ -901,7 +901,7 @@ namespace DranoLix.ModbusCom
             }
             catch
             {
-                Trace.Instance.AddTraceLine("ReadDatapoint catch", Trace.TraceLevel.error);
+                Trace.Instance.AddTraceLine("ReadDatapoint catch", TraceLevel.ERROR);
                 NoteErrorExchange();
                 throw;
             }

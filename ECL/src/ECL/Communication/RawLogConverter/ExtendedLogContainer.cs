@@ -36,7 +36,7 @@ namespace ECL.Communication.RawLogConverter
             // timestamps never enter a log.
             if (date_time.Year >= 2100 || date_time.Year <= 2008)
             {
-                Trace.Instance.AddTraceLine("Found invalid date, date_time: " + date_time, TraceLevel.Error);
+                Trace.Instance.AddTraceLine("Found invalid date, date_time: " + date_time, TraceLevel.ERROR);
                 return;
             }
             // Any type with a bit in the high nibble, such as 240 or physical IDs 16 and up, is a
