@@ -15,18 +15,18 @@ namespace DalriNor
     }
 
     /// <summary>
-    /// The index of each page in PagePresenter's page list; several names share one page.
+    /// The index of each page in PagePresenter's page list.
     /// </summary>
     public enum Pages
     {
-        CONNECTION = 0, HOME = 0,
+        CONNECTION = 0,
         SELECT_REPORT = 1,
-        PARAMETER_OVERVIEW = 2, ADVANCED = 2,
-        PRINT_ECL = 3, READ = 3,
+        PARAMETER_OVERVIEW = 2,
+        PRINT_ECL = 3,
         PRODUCT_SELECTOR = 4,
         PRODUCT_TEST = 5,
-        READ_LOG = 6, TAGOVERVIEW = 6,
-        ADV_M_BUS = 7, TESTTOOL = 7,
+        READ_LOG = 6,
+        ADV_M_BUS = 7,
         SETTINGS = 8
     }
 }

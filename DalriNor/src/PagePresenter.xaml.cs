@@ -152,15 +152,15 @@ namespace DalriNor
             // The leaving page slides from 0 to 2000 and the arriving page from -2000 to 0, both
             // over 800 ms.
             DynoAnimator.RunSlideFunction(pageList.Children[selectedElement], 0, 2000, 800, "x", 7.0f);
-            // Back does not always step one index down: ADVANCED returns to HOME, and TAGOVERVIEW,
-            // TESTTOOL and SETTINGS all return to ADVANCED.
-            if (selectedElement == (int)Pages.ADVANCED) selectedElement = (int)Pages.HOME;
-            else if (selectedElement == (int)Pages.TAGOVERVIEW) selectedElement = (int)Pages.ADVANCED;
-            else if (selectedElement == (int)Pages.TESTTOOL) selectedElement = (int)Pages.ADVANCED;
-            else if (selectedElement == (int)Pages.SETTINGS) selectedElement = (int)Pages.ADVANCED;
-            else if (selectedElement == (int)Pages.READ)
+            // Back does not always step one index down: PARAMETER_OVERVIEW returns to CONNECTION,
+            // and READ_LOG, ADV_M_BUS and SETTINGS all return to PARAMETER_OVERVIEW.
+            if (selectedElement == (int)Pages.PARAMETER_OVERVIEW) selectedElement = (int)Pages.CONNECTION;
+            else if (selectedElement == (int)Pages.READ_LOG) selectedElement = (int)Pages.PARAMETER_OVERVIEW;
+            else if (selectedElement == (int)Pages.ADV_M_BUS) selectedElement = (int)Pages.PARAMETER_OVERVIEW;
+            else if (selectedElement == (int)Pages.SETTINGS) selectedElement = (int)Pages.PARAMETER_OVERVIEW;
+            else if (selectedElement == (int)Pages.PRINT_ECL)
             {
-                // READ returns to the read-log page when MainWindow reports it was opened from
+                // PRINT_ECL returns to the read-log page when MainWindow reports it was opened from
                 // there, otherwise to the page one index below.
                 if (MainWindow.prevPageWasReadLog)
                 {
