@@ -345,14 +345,14 @@ namespace DranoLix.ModbusCom
                     }
                     catch (Exception E)
                     {
-                        if (Convert.ToBoolean(E is NotImplementedException))
+                        if (E is NotImplementedException)
                         {
                             string emsg = E.Message;
                             // timeout
                             _error_exchanges += 10;
                         }
 
-                        if (Convert.ToBoolean(E is System.IO.IOException))
+                        if (E is System.IO.IOException)
                         {
                             string emsg = E.Message;
                             // A failed stream marks the link lost at once, without going through
@@ -360,19 +360,19 @@ namespace DranoLix.ModbusCom
                             _Connection_lost_close = true;
                         }
 
-                        if (Convert.ToBoolean(E is TimeoutException))
+                        if (E is TimeoutException)
                         {
                             string emsg = E.Message;
                             // timeout
                             _error_exchanges += 10;
                         }
 
-                        if (Convert.ToBoolean(E is Modbus.SlaveException))
+                        if (E is Modbus.SlaveException)
                         {
                             string emsg = E.Message;
 
                         }
-                        if (Convert.ToBoolean(E is NullReferenceException))
+                        if (E is NullReferenceException)
                         {
                             string emsg = E.Message;
                             _Connection_lost_close = true;
@@ -417,12 +417,12 @@ namespace DranoLix.ModbusCom
         {
             string emsg = e.Message;
 
-            if (Convert.ToBoolean(e is Modbus.SlaveException))
+            if (e is Modbus.SlaveException)
             {
                 string slaveemsg = (e as Modbus.SlaveException).Message;
             }
 
-            if (Convert.ToBoolean(e is TimeoutException))
+            if (e is TimeoutException)
             {
                 // Return codes: 1 asks for an immediate retry, given only for a timeout while
                 // fewer than two errors are counted. 0 means give up after an
@@ -434,11 +434,11 @@ namespace DranoLix.ModbusCom
                 }
             }
 
-            if (Convert.ToBoolean(e is System.IO.IOException))
+            if (e is System.IO.IOException)
             {
                 string emsg1 = e.Message;
             }
-            if (Convert.ToBoolean(e is InvalidOperationException))
+            if (e is InvalidOperationException)
             {
                 Exception ie = e.InnerException;
                 if (ie != null)
@@ -739,18 +739,18 @@ namespace DranoLix.ModbusCom
                 }
 
                 // handled somehow
-                if (Convert.ToBoolean(e is Modbus.SlaveException))
+                if (e is Modbus.SlaveException)
                 {
                     string slaveemsg = (e as Modbus.SlaveException).Message;
                 }
                 NoteErrorExchange();
                 string emsg = e.Message;
 
-                if (Convert.ToBoolean(e is TimeoutException))
+                if (e is TimeoutException)
                 {
                     string temsg = e.Message;
                 }
-                if (Convert.ToBoolean(e is InvalidOperationException))
+                if (e is InvalidOperationException)
                 {
                     Exception ie = e.InnerException;
                     if (ie != null)
@@ -1113,7 +1113,7 @@ namespace DranoLix.ModbusCom
             }
             catch (Exception e)
             {
-                if (Convert.ToBoolean(e is Modbus.SlaveException))
+                if (e is Modbus.SlaveException)
                 {
                     Modbus.SlaveException se = e as Modbus.SlaveException;
                     string slaveemsg = se.Message;
@@ -1124,14 +1124,14 @@ namespace DranoLix.ModbusCom
                 }
                 NoteErrorExchange();
                 string emsg = e.Message;
-                if (Convert.ToBoolean(e is TimeoutException))
+                if (e is TimeoutException)
                 {
                     // Timeouts ask for another attempt without checking MaxRetry; only checksum
                     // failures are capped at MaxRetry retries.
                     step.retry++;
                     return true; // moore data to read
                 }
-                if (Convert.ToBoolean(e is InvalidOperationException))
+                if (e is InvalidOperationException)
                 {
                     return false;
                 }
@@ -1185,7 +1185,7 @@ namespace DranoLix.ModbusCom
             }
             catch (Exception e)
             {
-                if (Convert.ToBoolean(e is Modbus.SlaveException))
+                if (e is Modbus.SlaveException)
                 {
                     Modbus.SlaveException se = e as Modbus.SlaveException;
                     string slaveemsg = se.Message;
@@ -1196,12 +1196,12 @@ namespace DranoLix.ModbusCom
                 }
                 NoteErrorExchange();
                 string emsg = e.Message;
-                if (Convert.ToBoolean(e is TimeoutException))
+                if (e is TimeoutException)
                 {
                     step.retry++;
                     return true; // moore data to read
                 }
-                if (Convert.ToBoolean(e is InvalidOperationException))
+                if (e is InvalidOperationException)
                 {
                     return false;
                 }
