@@ -341,7 +341,7 @@ namespace DalriNor
 
                     // Ethernet always uses 254. The CPU field only displays that value and cannot
                     // be edited.
-                    MainWindow.Device.CPUAddress = (ushort)254;
+                    MainWindow.Device.CPUAddress = 254;
                     MainWindow.Device.DiscoverDevice();
 
                     // The report selector must exist before LoadECL, and before

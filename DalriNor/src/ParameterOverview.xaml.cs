@@ -529,7 +529,7 @@ namespace DalriNor
                                 double scale = double.Parse(prow.Scale);
                                 // The new datapoint is registered on the device so that later
                                 // batch reads and writes include the generated row.
-                                Datapoint dp = ((DranoLix.Device)MainWindow.Device).AddDatapoint(prow.Param_Text, addr, scale, wirtable, "", prow.Type);
+                                Datapoint dp = MainWindow.Device.AddDatapoint(prow.Param_Text, addr, scale, wirtable, "", prow.Type);
                                 prow.datapoint = dp;
                                 MainWindow.Device.ReadDatapoint(dp);
                                 if (prow.datapoint != null)
@@ -1630,7 +1630,7 @@ namespace DalriNor
                 return false;
 
             // A PNU above 65535 or a non-numeric one throws here.
-            ushort pnu = (ushort)ushort.Parse(PNU);
+            ushort pnu = ushort.Parse(PNU);
 
             // This check runs before the broad 10000–19999 rule, so these meter PNUs stay
             // excluded.

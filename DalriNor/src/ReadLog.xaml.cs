@@ -127,7 +127,7 @@ namespace DalriNor
                 // i * 1 is an integer, and the division by 10.0 makes it double, so the points
                 // step by 0.1 s.
                 dates[i] = nu.AddSeconds(i * 1 / 10.0);
-                vals[i] = (double)(20.0 * Math.Sin((1.0 * (i + 1) * 48.0 / 100.0)));
+                vals[i] = 20.0 * Math.Sin((1.0 * (i + 1) * 48.0 / 100.0));
             }
 
             var xSourceirony = new EnumerableDataSource<DateTime>(dates);
@@ -685,7 +685,7 @@ namespace DalriNor
                     // datapoint, gives 1.0, so no value is ever divided by zero.
                     if (row.datapoint != null && row.datapoint.ScalingFactor != 0) //NOTE: these factors will differ per PNU
                     {
-                        divideBy.Add((double)row.datapoint.ScalingFactor); //should not be 0, can be E0, E2 or E3
+                        divideBy.Add(row.datapoint.ScalingFactor); //should not be 0, can be E0, E2 or E3
                     }
                     else
                     {
@@ -712,7 +712,7 @@ namespace DalriNor
                             {
                                 if (row.datapoint.ScalingFactor != 0) //NOTE: these factors will differ per PNU
                                 {
-                                    divideBy.Add((double)row.datapoint.ScalingFactor); //should not be 0, can be E0, E2 or E3
+                                    divideBy.Add(row.datapoint.ScalingFactor); //should not be 0, can be E0, E2 or E3
                                 }
                                 else
                                 {
