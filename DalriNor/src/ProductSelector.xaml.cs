@@ -79,7 +79,7 @@ namespace DalriNor
             if (PropertyChanged != null)
                 PropertyChanged(this, new PropertyChangedEventArgs(info));
         }
-        public int ProtocdSelectorFolderWidth
+        public int ProductSelectorFolderWidth
         {
             get { 
                     // Int32.Parse throws if the registry value is not an integer. The default is
@@ -87,7 +87,7 @@ namespace DalriNor
                     return Int32.Parse(MainWindow.GetRegistryKey("ProductSelectorFolderWidth","150"));
             }
         }
-        public static int ProtocdSelectorItemWidth
+        public static int ProductSelectorItemWidth
         {
             get
             {
@@ -164,7 +164,7 @@ namespace DalriNor
                     tmp_product_item.FolderName = dinfo.Name;
                     tmp_product_item.FullName = directory;
                     System.Windows.Controls.Image image = new System.Windows.Controls.Image();
-                    image.Width = ProtocdSelectorFolderWidth;
+                    image.Width = ProductSelectorFolderWidth;
                     BitmapImage logo = new BitmapImage();
                     logo.BeginInit();
                     // A folder's own icon is a PNG named after the folder inside it, for example
@@ -228,7 +228,7 @@ namespace DalriNor
                     if (myECL_configuration.ProductionInfo[0].IconUrl != "")
                     {
                         System.Windows.Controls.Image image = new System.Windows.Controls.Image();
-                        image.Width = ProtocdSelectorItemWidth;
+                        image.Width = ProductSelectorItemWidth;
                         BitmapImage logo = new BitmapImage();
                         logo.BeginInit();
                         string icon_fullname = myECL_configuration.ProductionInfo[0].IconUrl;

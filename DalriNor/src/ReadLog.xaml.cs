@@ -130,15 +130,15 @@ namespace DalriNor
                 vals[i] = 20.0 * Math.Sin((1.0 * (i + 1) * 48.0 / 100.0));
             }
 
-            var xSourceirony = new EnumerableDataSource<DateTime>(dates);
-            xSourceirony.SetXMapping(dtat => dateAxis.ConvertToDouble(dtat));
+            var xSource = new EnumerableDataSource<DateTime>(dates);
+            xSource.SetXMapping(dtat => dateAxis.ConvertToDouble(dtat));
 
-            var ySourceirony = new EnumerableDataSource<double>(vals);
-            ySourceirony.SetYMapping(dtat => dtat);
+            var ySource = new EnumerableDataSource<double>(vals);
+            ySource.SetYMapping(dtat => dtat);
 
-            CompositeDataSource compositeDataSourceirony = new CompositeDataSource(xSourceirony, ySourceirony);
+            CompositeDataSource compositeDataSource = new CompositeDataSource(xSource, ySource);
 
-            plotter.AddLineGraph(compositeDataSourceirony, new Pen(Brushes.Blue, 1.0), new PenDescription("Default graph"));
+            plotter.AddLineGraph(compositeDataSource, new Pen(Brushes.Blue, 1.0), new PenDescription("Default graph"));
 
             plotter.Viewport.FitToView();
         }
@@ -188,9 +188,9 @@ namespace DalriNor
                     {
                         EnumerableDataSource<double> y1 = new EnumerableDataSource<double>(valuesAllLines[e1]);
                         y1.SetYMapping(x => x);
-                        CompositeDataSource compositeDataSourceirony = new CompositeDataSource(xSourceEnumerableDataSource, y1);
+                        CompositeDataSource compositeDataSource = new CompositeDataSource(xSourceEnumerableDataSource, y1);
 
-                        plotter.AddLineGraph(compositeDataSourceirony, p, new PenDescription(pnusInHeader[e1]));
+                        plotter.AddLineGraph(compositeDataSource, p, new PenDescription(pnusInHeader[e1]));
                     }
                 }
                 catch (Exception ex)
@@ -559,9 +559,9 @@ namespace DalriNor
                     {
                         EnumerableDataSource<double> y1 = new EnumerableDataSource<double>(valuesAllLines[e1]);
                         y1.SetYMapping(x => x);
-                        CompositeDataSource compositeDataSourceirony = new CompositeDataSource(xSourceEnumerableDataSource, y1);
+                        CompositeDataSource compositeDataSource = new CompositeDataSource(xSourceEnumerableDataSource, y1);
 
-                        plotter.AddLineGraph(compositeDataSourceirony, p, new PenDescription(pnusInHeader[e1]));
+                        plotter.AddLineGraph(compositeDataSource, p, new PenDescription(pnusInHeader[e1]));
                     }
                 }
                 catch (Exception ex)
@@ -811,9 +811,9 @@ namespace DalriNor
                     {
                         EnumerableDataSource<double> y1 = new EnumerableDataSource<double>(valuesAllLines[e1]);
                         y1.SetYMapping(x => x);
-                        CompositeDataSource compositeDataSourceirony = new CompositeDataSource(xSourceEnumerableDataSource, y1);
+                        CompositeDataSource compositeDataSource = new CompositeDataSource(xSourceEnumerableDataSource, y1);
 
-                        plotter.AddLineGraph(compositeDataSourceirony, p, new PenDescription(pnusInHeader[e1]));
+                        plotter.AddLineGraph(compositeDataSource, p, new PenDescription(pnusInHeader[e1]));
                     }
                 }
                 catch (Exception ex)
