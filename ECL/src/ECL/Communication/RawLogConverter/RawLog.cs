@@ -232,7 +232,7 @@ namespace ECL.Communication.RawLogConverter
 
             // 240 has high-nibble bits set, so the first AddEntry call is treated as a header
             // entry; afterwards type 1 marks plain data rows.
-            byte header_type = HeaderSize;
+            byte header_type = 240;
             string output_string_two = output_string;
             string converted_entries = "";
 
@@ -276,7 +276,7 @@ namespace ECL.Communication.RawLogConverter
 
                 // The first row's values are overwritten with the kept PNU numbers, so the
                 // container header is the PNU list and this first row is not stored as data.
-                if (header_type == HeaderSize)
+                if (header_type == 240)
                 {
                     int mindex = 0;
                     for (int index = 0; index < value_sample.wData.Length; index++)
