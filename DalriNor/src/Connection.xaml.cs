@@ -28,7 +28,7 @@ namespace DalriNor
         public Connection()
         {
             InitializeComponent();
-            Trace.Instance.AddTraceLine("Conn init", 0);
+            Trace.Instance.AddTraceLine("Conn init", TraceLevel.ALL);
 
             // Combobox for IP Addresses: registry value first, then the most recently used list
             ComboIP.Items[0] = MainWindow.GetRegistryKey("IP", "192.168.1.100");
@@ -69,7 +69,7 @@ namespace DalriNor
             serial_language_selector.ItemsSource = Languages.Instance.getLanguages;
             serial_language_selector.DisplayMemberPath = "PresentName";
 
-            Trace.Instance.AddTraceLine("Conn init2", 0);
+            Trace.Instance.AddTraceLine("Conn init2", TraceLevel.ALL);
 
             Unloaded += Connection_Unloaded;
 
@@ -108,7 +108,7 @@ namespace DalriNor
             if (MainWindow.CmdLineArg("/Connect") != null)
             {
                 autoplaystop = true;
-                Trace.Instance.AddTraceLine("AutoConnect active", 0);
+                Trace.Instance.AddTraceLine("AutoConnect active", TraceLevel.ALL);
 
                 autoplay_timer = new Timer();
                 autoplay_timer.Elapsed += this.AutoPlay;
@@ -199,7 +199,7 @@ namespace DalriNor
                     // returns.
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(delegate
                     {
-                        Trace.Instance.AddTraceLine("AutoPlay BtnConnectEthernet - dispatch", 0);
+                        Trace.Instance.AddTraceLine("AutoPlay BtnConnectEthernet - dispatch", TraceLevel.ALL);
                         BtnConnectEthernet.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } ));
                 }
@@ -207,7 +207,7 @@ namespace DalriNor
                 {
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(delegate
                     {
-                        Trace.Instance.AddTraceLine("AutoPlay BtnConnectEthernet - dispatch", 0);
+                        Trace.Instance.AddTraceLine("AutoPlay BtnConnectEthernet - dispatch", TraceLevel.ALL);
                         BtnConnectCom.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } ));
                 }
@@ -231,7 +231,7 @@ namespace DalriNor
                 Debug.Print("load file ok");
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(delegate
                 {
-                    Trace.Instance.AddTraceLine("AutoPlay Load standard xml - dispatch", 0);
+                    Trace.Instance.AddTraceLine("AutoPlay Load standard xml - dispatch", TraceLevel.ALL);
                     LoadStdFiles.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 } ));
             }
@@ -754,7 +754,7 @@ namespace DalriNor
                                 MessageBoxImage.Warning
                             );
                         MainWindow.ECLDataModel = null;
-                        Trace.Instance.AddTraceLine(_message, 0);
+                        Trace.Instance.AddTraceLine(_message, TraceLevel.ALL);
                         return;
                     }
 
@@ -774,7 +774,7 @@ namespace DalriNor
                                 MessageBoxImage.Warning
                             );
                         MainWindow.ECLDataModel = null;
-                        Trace.Instance.AddTraceLine(_message, 0);
+                        Trace.Instance.AddTraceLine(_message, TraceLevel.ALL);
                         return;
                     }
 
@@ -796,7 +796,7 @@ namespace DalriNor
                             return;
                         }
 
-                        Trace.Instance.AddTraceLine("User accepts imperfect model!!! " + app1 + " <> " + app2 + " or " + dev1 + " <> " + dev2, 0);
+                        Trace.Instance.AddTraceLine("User accepts imperfect model!!! " + app1 + " <> " + app2 + " or " + dev1 + " <> " + dev2, TraceLevel.ALL);
                         MainWindow.ImperfectModelMactch = true;
                     }
                 }
@@ -843,7 +843,7 @@ namespace DalriNor
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(delegate
                 {
-                    Trace.Instance.AddTraceLine("Connection, IsConnected changed - dispatch", 0);
+                    Trace.Instance.AddTraceLine("Connection, IsConnected changed - dispatch", TraceLevel.ALL);
                     ConnectionLost();
                 } ));
                 return;
@@ -870,7 +870,7 @@ namespace DalriNor
         /// </summary>
         private void TabLoaded(object sender, RoutedEventArgs e)
         {
-            Trace.Instance.AddTraceLine("Conn Tab load", 0);
+            Trace.Instance.AddTraceLine("Conn Tab load", TraceLevel.ALL);
 
             int mode = byte.Parse(MainWindow.GetRegistryKey("ConnMode", "0"));
             this.ConnectTabCtrl.SelectedIndex = mode;
@@ -982,7 +982,7 @@ namespace DalriNor
             var sw = MainWindow.StopWatch.ElapsedMilliseconds;
             try
             {
-                Trace.Instance.AddTraceLine("UpdateSerialList start, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, 0);
+                Trace.Instance.AddTraceLine("UpdateSerialList start, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.ALL);
                 comport_combox.Items.Clear();
                 if (this.comport_combox.Items.Count == 0)
                 {
@@ -1017,7 +1017,7 @@ namespace DalriNor
                         }
                         catch( Exception Ex)
                         {
-                            Trace.Instance.AddTraceLine("ComPortsInfo exception " + Ex.Message, 0);
+                            Trace.Instance.AddTraceLine("ComPortsInfo exception " + Ex.Message, TraceLevel.ALL);
                         }
                     }
                     else
@@ -1025,8 +1025,8 @@ namespace DalriNor
                         _comPort = last_comPort;
                     }
 
-                    Trace.Instance.AddTraceLine("GetPortNames, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds + "lookup: " + lookup, 0);
-                    Trace.Instance.AddTraceLine("GetPortNames done, count " + serialPortNames.Count() + " , elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, 0);
+                    Trace.Instance.AddTraceLine("GetPortNames, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds + "lookup: " + lookup, TraceLevel.ALL);
+                    Trace.Instance.AddTraceLine("GetPortNames done, count " + serialPortNames.Count() + " , elapsed " + MainWindow.StopWatch.ElapsedMilliseconds, TraceLevel.ALL);
 
                     // Sorted by the number after the first three characters, so COM10 comes after
                     // COM9. A name that is not "COM" plus digits throws, and the outer catch ends
@@ -1034,7 +1034,7 @@ namespace DalriNor
                     foreach (COMPortInfo i in _comPort.Where(c => c.Name != "").OrderBy(c => int.Parse(c.Name.Substring(3))))
                     {
                         comport_combox.Items.Add(i.Name + " " + i.Description);
-                        Trace.Instance.AddTraceLine(i.Name + " " + i.Description, 0);
+                        Trace.Instance.AddTraceLine(i.Name + " " + i.Description, TraceLevel.ALL);
                         // Remove this name, because we have now filled the list item with more information
                         if(serialPortNames.Contains(i.Name))
                         {
@@ -1055,7 +1055,7 @@ namespace DalriNor
                         if (port != "")
                         {
                             comport_combox.Items.Add(port);
-                            Trace.Instance.AddTraceLine(port, 0);
+                            Trace.Instance.AddTraceLine(port, TraceLevel.ALL);
                         }
                     }
                 }
@@ -1087,7 +1087,7 @@ namespace DalriNor
             }
             finally
             {
-                Trace.Instance.AddTraceLine("UpdateSerialList done, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds + " (" + (MainWindow.StopWatch.ElapsedMilliseconds - sw) + ")", 0);
+                Trace.Instance.AddTraceLine("UpdateSerialList done, elapsed " + MainWindow.StopWatch.ElapsedMilliseconds + " (" + (MainWindow.StopWatch.ElapsedMilliseconds - sw) + ")", TraceLevel.ALL);
             }
         }
 
@@ -1100,7 +1100,7 @@ namespace DalriNor
             if( sender.GetType() != typeof(ComboBox))
                 return;
 
-            Trace.Instance.AddTraceLine("Lan sel load", 0);
+            Trace.Instance.AddTraceLine("Lan sel load", TraceLevel.ALL);
 
             ComboBox theBox = (sender as ComboBox);
 

@@ -195,7 +195,7 @@ namespace DalriNor
                 }
                 catch (Exception ex)
                 {
-                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, 0);
+                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, TraceLevel.ALL);
                 }
             }
 
@@ -208,7 +208,7 @@ namespace DalriNor
             plotter.Viewport.Visible = visible;
             plotter.Viewport.FitToView();
 
-            Trace.Instance.AddTraceLine("GraphECLLog_Loaded 2, elapsed: " + s.ElapsedMilliseconds, 0);
+            Trace.Instance.AddTraceLine("GraphECLLog_Loaded 2, elapsed: " + s.ElapsedMilliseconds, TraceLevel.ALL);
         }
 
         private static List<ECLLogFile> LoadECLLogFile(string fileName, List<string> pnusInHeader, List<double> pnusInHeaderAsNumbers)
@@ -252,8 +252,8 @@ namespace DalriNor
                     }
                 }
 
-                Trace.Instance.AddTraceLine("pnusInHeader: " + string.Join(", ", pnusInHeader), 0);
-                Trace.Instance.AddTraceLine("LoadECLLogFile, elapsed: " + s.ElapsedMilliseconds, 0);
+                Trace.Instance.AddTraceLine("pnusInHeader: " + string.Join(", ", pnusInHeader), TraceLevel.ALL);
+                Trace.Instance.AddTraceLine("LoadECLLogFile, elapsed: " + s.ElapsedMilliseconds, TraceLevel.ALL);
 
                 // Every row holds at least 14 values, one per pnusInHeader entry in its order; the
                 // rest stay 0.
@@ -284,14 +284,14 @@ namespace DalriNor
                     eclLogFile.Add(e);
                 }
 
-                Trace.Instance.AddTraceLine("LoadECLLogFile, elapsed: " + s.ElapsedMilliseconds, 0);
+                Trace.Instance.AddTraceLine("LoadECLLogFile, elapsed: " + s.ElapsedMilliseconds, TraceLevel.ALL);
 
                 sr.Close();
                 fs.Close();
             }
             catch (Exception e)
             {
-                Trace.Instance.AddTraceLine("LoadECLLogFile failed: " + e, 0);
+                Trace.Instance.AddTraceLine("LoadECLLogFile failed: " + e, TraceLevel.ALL);
                 // The stream is closed on failure as well.
                 if (fs != null)
                 {
@@ -344,7 +344,7 @@ namespace DalriNor
                             {
                                 if (varNames[j].Equals("App: "))
                                 {
-                                    Trace.Instance.AddTraceLine("Found application name in header: " + varNames[j + 1], 0);
+                                    Trace.Instance.AddTraceLine("Found application name in header: " + varNames[j + 1], TraceLevel.ALL);
                                     // If the application changes between headers, the rows
                                     // gathered so far are dropped, so only the last run of one
                                     // application is kept.
@@ -354,7 +354,7 @@ namespace DalriNor
                                     }
                                     else //new application
                                     {
-                                        Trace.Instance.AddTraceLine("The application has been changed! ", 0);
+                                        Trace.Instance.AddTraceLine("The application has been changed! ", TraceLevel.ALL);
                                         tempstring = varNames[j + 1];
                                         estrichLogFile.Clear();
                                         break;
@@ -374,7 +374,7 @@ namespace DalriNor
                                     }
                                     catch (Exception e)
                                     {
-                                        Trace.Instance.AddTraceLine("standard log header part " + varNames[j] + " e: " + e, 0);
+                                        Trace.Instance.AddTraceLine("standard log header part " + varNames[j] + " e: " + e, TraceLevel.ALL);
                                     }
                                 }
                             }
@@ -431,14 +431,14 @@ namespace DalriNor
                             {
                                 if (varNames[j].Equals("App: "))
                                 {
-                                    Trace.Instance.AddTraceLine("Found application name in header: " + varNames[j + 1], 0);
+                                    Trace.Instance.AddTraceLine("Found application name in header: " + varNames[j + 1], TraceLevel.ALL);
                                     if (varNames[j + 1].Equals(tempstring)) //readlog is of the same application as previous readlog
                                     {
                                         break;
                                     }
                                     else //new application
                                     {
-                                        Trace.Instance.AddTraceLine("The application has been changed! ", 0);
+                                        Trace.Instance.AddTraceLine("The application has been changed! ", TraceLevel.ALL);
                                         tempstring = varNames[j + 1];
                                         estrichLogFile.Clear();
                                         break;
@@ -456,7 +456,7 @@ namespace DalriNor
                                     }
                                     catch (Exception e)
                                     {
-                                        Trace.Instance.AddTraceLine("Estrich header part " + varNames[j] + " e: " + e, 0);
+                                        Trace.Instance.AddTraceLine("Estrich header part " + varNames[j] + " e: " + e, TraceLevel.ALL);
                                     }
                                 }
                             }
@@ -487,9 +487,9 @@ namespace DalriNor
                 }
                 else
                 {
-                    Trace.Instance.AddTraceLine("extendedLogType error: " + extendedLogType, 0);
+                    Trace.Instance.AddTraceLine("extendedLogType error: " + extendedLogType, TraceLevel.ALL);
                 }
-                Trace.Instance.AddTraceLine("LoadEstrichLogFile, elapsed: " + s.ElapsedMilliseconds, 0);
+                Trace.Instance.AddTraceLine("LoadEstrichLogFile, elapsed: " + s.ElapsedMilliseconds, TraceLevel.ALL);
 
                 // This is set even when the type was unknown and nothing was loaded.
                 extendedLogTypeForGraph = extendedLogType; //so that next selectionChanged event will not call the graph makers again
@@ -498,7 +498,7 @@ namespace DalriNor
             }
             catch (Exception e)
             {
-                Trace.Instance.AddTraceLine("LoadEstrichLogFile failed: " + e, 0);
+                Trace.Instance.AddTraceLine("LoadEstrichLogFile failed: " + e, TraceLevel.ALL);
                 // The reader and stream are closed on failure as well, and the rows parsed before
                 // the error are still returned.
                 if (sr != null)
@@ -566,7 +566,7 @@ namespace DalriNor
                 }
                 catch (Exception ex)
                 {
-                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, 0);
+                    Trace.Instance.AddTraceLine("Found exception e1 while plotting linegraph: " + ex, TraceLevel.ALL);
                 }
             }
 
@@ -1007,7 +1007,7 @@ namespace DalriNor
         public static void SetLostConnection()
         {
             ecl_actions_active_temp_disable = true;
-            Trace.Instance.AddTraceLine("SetLostConnection()", 0);
+            Trace.Instance.AddTraceLine("SetLostConnection()", TraceLevel.ALL);
         }
 
         // Default update frequency controller
@@ -1074,7 +1074,7 @@ namespace DalriNor
                 }
                 catch (Exception e)
                 {
-                    Trace.Instance.AddTraceLine("EnsureUI_control, parse int exception: " + e, 0);
+                    Trace.Instance.AddTraceLine("EnsureUI_control, parse int exception: " + e, TraceLevel.ALL);
                 }
             }
 
@@ -1522,7 +1522,7 @@ namespace DalriNor
             }
             else
             {
-                Trace.Instance.AddTraceLine("CopyToReportPage_Click limit reached", 0);
+                Trace.Instance.AddTraceLine("CopyToReportPage_Click limit reached", TraceLevel.ALL);
             }
             NumberOfGraphs.Text = "" + MainWindow.graphList.Count;
 
@@ -1539,7 +1539,7 @@ namespace DalriNor
                 MainWindow.graphList.RemoveAt(logGraphCount - 1);
                 MainWindow.graphListType.RemoveAt(logGraphCount - 1);
                 MainWindow.graphListWidth.RemoveAt(logGraphCount - 1);
-                Trace.Instance.AddTraceLine("Removed item: " + logGraphCount, 0);
+                Trace.Instance.AddTraceLine("Removed item: " + logGraphCount, TraceLevel.ALL);
             }
             NumberOfGraphs.Text = "" + MainWindow.graphList.Count;
 
