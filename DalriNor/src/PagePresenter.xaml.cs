@@ -119,12 +119,12 @@ namespace DalriNor
 
         private void EnsureState()
         {
-            // The back button is hidden on the first page and on index 4; the next button shows
-            // only on indices 1 and 4.
-            if (selectedElement > 0 && selectedElement != 4) PreBtn.Visibility = Visibility.Visible;
+            // The back button is hidden on the first page and on the product selector; the next
+            // button shows only on the report selection and the product selector.
+            if (selectedElement > 0 && selectedElement != (int)Pages.PRODUCT_SELECTOR) PreBtn.Visibility = Visibility.Visible;
             else PreBtn.Visibility = Visibility.Hidden;
 
-            if (selectedElement == 1 || selectedElement == 4) NextBtn.Visibility = Visibility.Visible;
+            if (selectedElement == (int)Pages.SELECT_REPORT || selectedElement == (int)Pages.PRODUCT_SELECTOR) NextBtn.Visibility = Visibility.Visible;
             else NextBtn.Visibility = Visibility.Hidden;
 
             // The lock dims and disables both buttons but leaves their visibility as computed
