@@ -711,10 +711,6 @@ namespace DalriNor
 
             MainWindow.ECLDataModel = new ECL_configuration();
             MainWindow.ECLDataModel.ReadXml(dlg.FileName);
-            foreach (ECL_configuration.ParamRow row in MainWindow.ECLDataModel.Param)
-            {
-                string test = row.ToString();
-            }
 
             // Without a connected device, the file loads with no model checks, and only the flags
             // stored in the file apply.
@@ -725,7 +721,6 @@ namespace DalriNor
                     MainWindow.Device.LoadFromModel(MainWindow.ECLDataModel, false, true);
                     // The file must contain at least one DeviceInfo row.
                     ECL_configuration.DeviceInfoRow devRowFirst = MainWindow.ECLDataModel.DeviceInfo[0];
-                    String test = devRowFirst.ToString();
 
                     String app1 = MainWindow.Device.DeviceAppInfo;
                     String dev1 = MainWindow.Device.DeviceInfo;
@@ -952,7 +947,7 @@ namespace DalriNor
                 UpdateSerialList();
                 AutoPlayInitComPort();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

@@ -705,9 +705,8 @@ namespace DalriNor
 
 
             }
-            catch (System.Exception e1)
+            catch (System.Exception)
             {
-                string tmp = e1.Message;
             }
         }
 

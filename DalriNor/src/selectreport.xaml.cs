@@ -420,9 +420,8 @@ namespace DalriNor
                         }
                     }
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
-                    string msg = ex.Message;
                 }
             }
             

@@ -110,7 +110,6 @@ namespace DranoLix.ModbusCom
             AppSubTypeNum = ReadSinglePNU(2062)[0];
             AppVersionNum = ReadSinglePNU(2063)[0];
             DeviceBuildNum = ReadSinglePNU(8)[0];
-            string b = "";
 
             DeviceSalesNum = ReadSinglePNU(19)[0];
             DeviceSW_VersionNum = ReadSinglePNU(35)[0];
@@ -142,8 +141,7 @@ namespace DranoLix.ModbusCom
             }
 
 
-            b = sw;
-            DeviceSysInfo = b;
+            DeviceSysInfo = sw;
 
             if (DeviceSalesNum == 3000)
             {
@@ -347,14 +345,12 @@ namespace DranoLix.ModbusCom
                     {
                         if (E is NotImplementedException)
                         {
-                            string emsg = E.Message;
                             // timeout
                             _error_exchanges += 10;
                         }
 
                         if (E is System.IO.IOException)
                         {
-                            string emsg = E.Message;
                             // A failed stream marks the link lost at once, without going through
                             // the counter.
                             _Connection_lost_close = true;
@@ -362,19 +358,12 @@ namespace DranoLix.ModbusCom
 
                         if (E is TimeoutException)
                         {
-                            string emsg = E.Message;
                             // timeout
                             _error_exchanges += 10;
                         }
 
-                        if (E is Modbus.SlaveException)
-                        {
-                            string emsg = E.Message;
-
-                        }
                         if (E is NullReferenceException)
                         {
-                            string emsg = E.Message;
                             _Connection_lost_close = true;
                         }
 
@@ -415,13 +404,6 @@ namespace DranoLix.ModbusCom
 
         private int GeneralModbusDeviceExceptionHandler(Exception e)
         {
-            string emsg = e.Message;
-
-            if (e is Modbus.SlaveException)
-            {
-                string slaveemsg = (e as Modbus.SlaveException).Message;
-            }
-
             if (e is TimeoutException)
             {
                 // Return codes: 1 asks for an immediate retry, given only for a timeout while
@@ -434,10 +416,6 @@ namespace DranoLix.ModbusCom
                 }
             }
 
-            if (e is System.IO.IOException)
-            {
-                string emsg1 = e.Message;
-            }
             if (e is InvalidOperationException)
             {
                 Exception ie = e.InnerException;
@@ -446,18 +424,11 @@ namespace DranoLix.ModbusCom
                     Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException innner e " + ie.Message, TraceLevel.ERROR);
 
                 }
-                string emsg2 = e.Message;
                 Trace.Instance.AddTraceLine("GeneralModbusDeviceExceptionHandler InvalidOperationException stactrace " + e.StackTrace, TraceLevel.ERROR);
                 // Listeners are told to re-check IsConnected, but the lost flag itself is not
                 // changed here.
                 NotifyPropertyChanged("IsConnected");
                 return 0; // no more retry, exception upwards
-            }
-
-
-            if (e.Message.Contains("Checksums failed to match"))
-            {
-                string emsg1 = e.Message;
             }
 
             return -1; // throw it upwards
@@ -617,7 +588,6 @@ namespace DranoLix.ModbusCom
             {
                 NoteErrorExchange();
                 Trace.Instance.AddTraceLine("Write: " + dp.Address + " value: " + realValue + " err", TraceLevel.NORMAL);
-                string emsg = e.Message;
                 throw e;
             }
         }
@@ -686,7 +656,7 @@ namespace DranoLix.ModbusCom
             catch (Exception e)
             {
                 NoteErrorExchange();
-                int a = GeneralModbusDeviceExceptionHandler(e);
+                GeneralModbusDeviceExceptionHandler(e);
                 throw e;
             }
         }
@@ -739,17 +709,8 @@ namespace DranoLix.ModbusCom
                 }
 
                 // handled somehow
-                if (e is Modbus.SlaveException)
-                {
-                    string slaveemsg = (e as Modbus.SlaveException).Message;
-                }
                 NoteErrorExchange();
-                string emsg = e.Message;
 
-                if (e is TimeoutException)
-                {
-                    string temsg = e.Message;
-                }
                 if (e is InvalidOperationException)
                 {
                     Exception ie = e.InnerException;
@@ -757,12 +718,7 @@ namespace DranoLix.ModbusCom
                     {
                         Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException innner e " + ie.Message, TraceLevel.ERROR);
                     }
-                    string emsg2 = e.Message;
                     Trace.Instance.AddTraceLine("ReadDatapointsCompressed catch InvalidOperationException stactrace " + e.StackTrace, TraceLevel.ERROR);
-                }
-                if (e.Message.Contains("Checksums failed to match"))
-                {
-                    string emsg1 = e.Message;
                 }
 
                 NoteErrorExchange();
@@ -1001,7 +957,6 @@ namespace DranoLix.ModbusCom
             }
             catch (Exception e)
             {
-                int bb = list2.Count;
                 if (b != null)
                     b.Dispose();
                 NoteErrorExchange();
@@ -1040,9 +995,8 @@ namespace DranoLix.ModbusCom
                     return true;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string factility_message = e.Message;
             }
 
             return false;
@@ -1066,9 +1020,8 @@ namespace DranoLix.ModbusCom
                 System.Threading.Thread.Sleep(10); // plenty
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string factility_message = e.Message;
             }
             return false;
         }
@@ -1116,14 +1069,12 @@ namespace DranoLix.ModbusCom
                 if (e is Modbus.SlaveException)
                 {
                     Modbus.SlaveException se = e as Modbus.SlaveException;
-                    string slaveemsg = se.Message;
                     if (se.SlaveExceptionCode == 2) // not found > end of file
                     {
                         return false;
                     }
                 }
                 NoteErrorExchange();
-                string emsg = e.Message;
                 if (e is TimeoutException)
                 {
                     // Timeouts ask for another attempt without checking MaxRetry; only checksum
@@ -1188,14 +1139,12 @@ namespace DranoLix.ModbusCom
                 if (e is Modbus.SlaveException)
                 {
                     Modbus.SlaveException se = e as Modbus.SlaveException;
-                    string slaveemsg = se.Message;
                     if (se.SlaveExceptionCode == 2) // not found > end of file
                     {
                         return false;
                     }
                 }
                 NoteErrorExchange();
-                string emsg = e.Message;
                 if (e is TimeoutException)
                 {
                     step.retry++;

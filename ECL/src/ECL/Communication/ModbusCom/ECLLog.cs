@@ -90,9 +90,6 @@ namespace ECL.Communication.ModbusCom
             else
                 fName = AppDomain.CurrentDomain.BaseDirectory + @"Logfiles\" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + " log.csv";
 
-            ushort[] pnus = raw.getPNUs();
-
-
             string file = raw.getString();
 
             try
